@@ -1,0 +1,130 @@
+using System;
+using System.Threading;
+using Xamarin.Forms;
+namespace Dorvetec.Driver.App.Components.Behaviours
+{
+    /// <summary>
+    /// Raises ShortPressed when a press is released before Duration elapses, and LongPressed when
+    /// the button is still held at that point.
+    /// </summary>
+    public class PressButtonBehavior : Behavior<Button>
+    {
+        public event EventHandler LongPressed;
+        public event EventHandler ShortPressed;
+        /// <summary>
+        /// Long-press threshold in milliseconds; the timer fires once, because its period is
+        /// Timeout.Infinite.
+        /// </summary>
+        const int Duration = 1000;
+        Timer _timer;
+        /// <summary>
+        /// Written on the UI thread and read on the timer thread, so it is volatile.
+        /// </summary>
+        volatile bool _isReleased;
+        readonly object _syncObject = new object();
+        object _sender;
+
+        public PressButtonBehavior()
+        {
+            _isReleased = true;
+        }
+
+        protected override void OnAttachedTo(Button button)
+        {
+            base.OnAttachedTo(button);
+
+            // Copies the button's binding context so bindings set on the behavior resolve against
+            // the same object.
+            BindingContext = button.BindingContext;
+
+            _sender = button;
+
+            button.Pressed += Button_Pressed;
+            button.Released += Button_Released;
+        }
+
+        protected override void OnDetachingFrom(Button button)
+        {
+            base.OnDetachingFrom(button);
+
+            BindingContext = null;
+
+            _sender = null;
+
+            button.Pressed -= Button_Pressed;
+            button.Released -= Button_Released;
+        }
+
+        void InitializeTimer()
+        {
+            lock (_syncObject)
+            {
+                _timer = new Timer(Timer_Elapsed, null, Duration, Timeout.Infinite);
+            }
+        }
+
+        /// <summary>
+        /// Whichever of release or timer expiry runs first disposes the timer under the lock; the
+        /// later call finds it null and returns, so each press raises at most one event.
+        /// </summary>
+        void CancelTimer(bool ranToCompletion)
+        {
+            lock (_syncObject)
+            {
+                if (_timer == null)
+                {
+                    return;
+                }
+
+                // A cancel that comes from release rather than expiry means the threshold was not
+                // reached, so this counts as a short press.
+                if (!ranToCompletion)
+                {
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        ShortPressed?.Invoke(_sender, EventArgs.Empty);
+                    });
+                }
+
+                _timer.Change(Timeout.Infinite, Timeout.Infinite);
+                _timer.Dispose();
+                _timer = null;
+            }
+        }
+
+        void Button_Pressed(object sender, EventArgs e)
+        {
+            _isReleased = false;
+            InitializeTimer();
+        }
+
+        void Button_Released(object sender, EventArgs e)
+        {
+            _isReleased = true;
+            CancelTimer(false);
+        }
+
+        protected virtual void OnLongPressed()
+        {
+            LongPressed?.Invoke(_sender, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Runs on a thread-pool thread; the event is marshalled to the main thread before it
+        /// reaches handlers.
+        /// </summary>
+        void Timer_Elapsed(object state)
+        {
+            CancelTimer(true);
+
+            // The release may land between expiry and this check; that release has then already
+            // raised ShortPressed.
+            if (_isReleased)
+            {
+                return;
+            }
+
+            Device.BeginInvokeOnMainThread(OnLongPressed);
+        }
+    }
+}
