@@ -61,15 +61,19 @@ namespace Dorvetec.Driver.App
             // client is built.
             var baseUrl = context.Configuration["BaseAddress"] ?? "";
 
+            // The models are mapped with Json.NET attributes (JsonProperty, JsonIgnore), so the
+            // clients serialize with Json.NET.
+            var refitSettings = new RefitSettings(new NewtonsoftJsonContentSerializer());
+
             services
-               .AddRefitClient<IRouteApi>()
+               .AddRefitClient<IRouteApi>(refitSettings)
                .ConfigureHttpClient(c => 
                     c.BaseAddress = new Uri(baseUrl))
                .AddPolicyHandler(request => request.Method == HttpMethod.Get ? defaultRetry : noOpPolicy)
                .AddHttpMessageHandler<BearerTokenHandler>();
 
             services
-               .AddRefitClient<IDriverApi>()
+               .AddRefitClient<IDriverApi>(refitSettings)
                .ConfigureHttpClient(c => 
                    c.BaseAddress = new Uri(baseUrl))
                .AddPolicyHandler(authRetry)
@@ -79,7 +83,7 @@ namespace Dorvetec.Driver.App
             // The token client has no BearerTokenHandler, so token requests do not depend on an
             // existing token.
             services
-               .AddRefitClient<ITokenApi>()
+               .AddRefitClient<ITokenApi>(refitSettings)
                .ConfigureHttpClient(c => 
                     c.BaseAddress = new Uri(Startup.Configuration["BaseAddress"]))
                .AddPolicyHandler(authRetry);

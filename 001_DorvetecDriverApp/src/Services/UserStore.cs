@@ -12,7 +12,7 @@ using System;
 using Plugin.Fingerprint.Abstractions;
 using Dorvetec.Driver.App.Resx;
 using PropertyChanged;
-using static Dorvetec.Driver.App.Enums;
+using Dorvetec.Driver.App.Enums;
 using Microsoft.AppCenter.Crashes;
 using NLog;
 using Dorvetec.Driver.App.Services.Tracking;

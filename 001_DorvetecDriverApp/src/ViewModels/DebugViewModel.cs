@@ -204,6 +204,7 @@ namespace Dorvetec.Driver.App.ViewModels
 
         private void GenerateTestCrash()
         {
+            Crashes.GenerateTestCrash();
         }
 
         /// <summary>

@@ -112,7 +112,7 @@ namespace Dorvetec.Driver.App.ViewModels {
             };
         }
 
-        public void OnPropertyChanged(string propName) {
+        public void OnPropertyChanged([CallerMemberName] string propName = null) {
             // Bindings must update on the UI thread, so raising is queued there and may run after
             // the caller has moved on.
             MainThread.BeginInvokeOnMainThread(() => {

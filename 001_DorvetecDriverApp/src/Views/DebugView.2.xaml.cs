@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Dorvetec.Driver.App.Components;
 using Dorvetec.Driver.App.Enums;
 using Dorvetec.Driver.App.Extensions;
-using Dorvetec.Driver.App.Interfaces.Services;
 using Dorvetec.Driver.App.Styling;
 using Dorvetec.Driver.App.ViewModels;
 using Xamarin.Forms;
@@ -18,11 +17,6 @@ namespace Dorvetec.Driver.App.Views
         private StackLayout GuidedScanningTooltip;
         private Switch GuidedScanningSwitch;
         private StackLayout ScanModeTooltip;
-
-        public DebugView()
-        {
-            InitializeComponent();
-        }
 
         private void InitializeComponent()
         {
@@ -310,34 +304,6 @@ namespace Dorvetec.Driver.App.Views
             // Spans both option columns, so the line runs under the label and the control.
             Grid.SetColumnSpan(separator, 2);
             return separator;
-        }
-
-        private async void GuidedScanningSwitch_Toggled(object sender, ToggledEventArgs e)
-        {
-            var storage = _App.ServiceProvider.GetService(typeof(ISecureEncryptedStorage)) as ISecureEncryptedStorage;
-            // Stores the switch state as the string "true" or "false". This runs on every toggle,
-            // including ones set through the GuidedScanning binding.
-            await storage.AddOrUpdateSecretAsync(Constants.ENABLED_GUIDED_SCANNING, e.Value ? "true" : "false");
-        }
-
-        private async void Picker_OnSelectedIndexChanged(object sender, EventArgs e)
-        {
-            var picker = sender as Picker;
-            // When the new index differs from the view model's value, it is pushed to the view
-            // model. Otherwise the picker is brought back into line with the view model.
-            if ((ScanMode?)picker.SelectedIndex != (BindingContext as DebugViewModel)?.ScanMode)
-            {
-                (BindingContext as DebugViewModel).ScanMode = (ScanMode)picker.SelectedIndex;
-            }
-            else
-            {
-                // Waits briefly before resetting the index, so the reset is not applied inside the
-                // change notification that is still running.
-                await Task.Delay(10);
-                // Writes the view model's current scan mode back into the picker, so the index the
-                // picker holds ends up the same as the stored value.
-                picker.SelectedIndex = (int)((ScanMode?)((BindingContext as DebugViewModel)?.ScanMode));
-            }
         }
     }
 }

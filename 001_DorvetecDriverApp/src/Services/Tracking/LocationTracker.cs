@@ -8,7 +8,7 @@ using PropertyChanged;
 using Dorvetec.Driver.App.Models;
 using Dorvetec.Driver.App.Services.API;
 using Xamarin.Essentials;
-using static Dorvetec.Driver.App.Enums;
+using Dorvetec.Driver.App.Enums;
 
 namespace Dorvetec.Driver.App.Services.Tracking
 {

@@ -31,7 +31,7 @@ namespace Dorvetec.Driver.App.Services.UI
             });
         }
 
-        public void ShowLoading(string text)
+        public void ShowLoading(string text = null)
         {
             MainThread.BeginInvokeOnMainThread(() =>
             {
@@ -69,7 +69,7 @@ namespace Dorvetec.Driver.App.Services.UI
             });
         }
 
-        public async Task<string> ActionSheetAsync(string title, string[] buttons)
+        public async Task<string> ActionSheetAsync(string title, params string[] buttons)
         {
             return await MainThread.InvokeOnMainThreadAsync(async () =>
             {
@@ -79,7 +79,7 @@ namespace Dorvetec.Driver.App.Services.UI
             });
         }
 
-        public async Task<string> PromptAsync(string title, string message)
+        public async Task<string> PromptAsync(string title, string message = null)
         {
             var result = await MainThread.InvokeOnMainThreadAsync(async () =>
             {

@@ -23,7 +23,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
         private readonly DialogService _dialogService;
         private readonly IBackgroundServiceHelper _backgroundServiceHelper;
 
-        public Route Route => _stopService.CurrentRoute;
+        public Models.Route Route => _stopService.CurrentRoute;
         public Stop Stop => _stopService.CurrentStop;
         /// <summary>
         /// Builds a new list from the service on every read, so each count, sum and grouping below
@@ -204,8 +204,8 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             OnPropertyChanged(nameof(ExpandedGroupedDeliveries));
             OnPropertyChanged(nameof(CanClose));
             OnPropertyChanged(nameof(ReadOnly));
-            OnPropertyChanged(nameof(IsDelivery));
-            OnPropertyChanged(nameof(IsPickup));
+            OnPropertyChanged(nameof(Stop.IsDelivery));
+            OnPropertyChanged(nameof(Stop.IsPickup));
         }
 
         public async Task OnDeliverySelected(Stop stop)

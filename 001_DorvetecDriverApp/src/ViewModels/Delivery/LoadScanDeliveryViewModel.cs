@@ -8,7 +8,6 @@ using System.Windows.Input;
 using Dorvetec.Driver.App.Enums;
 using Dorvetec.Driver.App.Interfaces;
 using Dorvetec.Driver.App.Models;
-using Dorvetec.Driver.App.Pages.Delivery;
 using Dorvetec.Driver.App.Resx;
 using Dorvetec.Driver.App.Services.Settings;
 using Dorvetec.Driver.App.Services.UI;
@@ -90,7 +89,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
         /// <summary>
         /// parcels that are scanned for currentdelivery even if they are not planned
         /// </summary>
-        public List<ParcelScanEntry> UnplannedScannedParcels => CurrentDeliveryScannedCodes.Where(x => CurrentStop == null || !CurrentStop.PickupDelivery.ScanData?.Planned.Contains(x.ParcelId) ?? false)?.ToList();
+        public List<ParcelScanEntry> UnplannedScannedParcels => CurrentDeliveryScannedCodes.Where(x => CurrentStop == null || !(CurrentStop.PickupDelivery.ScanData?.Planned.Contains(x.ParcelId) ?? false))?.ToList();
         /// <summary>
         /// what parcels for current delivery has been scanned
         /// </summary>

@@ -1,6 +1,7 @@
 using AsyncAwaitBestPractices.MVVM;
 using Microsoft.AppCenter.Crashes;
 using Plugin.Media;
+using System.IO;
 using System.Threading.Tasks;
 using System;
 using Dorvetec.Driver.App.Extensions;

@@ -297,8 +297,8 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             {
                 _logger.Info("Saving scandata for delivery {id}", CurrentStop.Id);
                 await _routeApi.SaveScanningAsync(
-                    deliveryId: CurrentStop.Id,
-                    scanData: new DeliveryScanData
+                    stopId: CurrentStop.Id,
+                    scanning: new DeliveryScanData
                     {
                         Override = CurrentStop.PickupDelivery.ScanData.Override,
                         OverrideReason = CurrentStop.PickupDelivery.ScanData.OverrideReason,

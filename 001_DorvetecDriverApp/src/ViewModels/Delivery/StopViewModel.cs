@@ -319,7 +319,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             OnPropertyChanged(nameof(IsScanningEnabled));
             OnPropertyChanged(nameof(HasMessages));
             OnPropertyChanged(nameof(UnreadMessageCount));
-            OnPropertyChanged(nameof(Loaded));
+            OnPropertyChanged(nameof(Stop.PickupDelivery.ScanData.Loaded));
             OnPropertyChanged(nameof(ParcelSummary));
             OnPropertyChanged(nameof(HasConsumerComment));
             OnPropertyChanged(nameof(HasConsumerDeliveryOption));
@@ -330,14 +330,14 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             OnPropertyChanged(nameof(HasRegisteredTrackedItems));
             OnPropertyChanged(nameof(ConsumerInformationText));
             OnPropertyChanged(nameof(HasInfo));
-            OnPropertyChanged(nameof(EstimatedTimeLocal));
-            OnPropertyChanged(nameof(EstimatedTimeAdjustedLocal));
-            OnPropertyChanged(nameof(IsLate));
-            OnPropertyChanged(nameof(IsEarly));
-            OnPropertyChanged(nameof(MinutesLate));
-            OnPropertyChanged(nameof(MinutesEarly));
-            OnPropertyChanged(nameof(IsWithinTimeWindowStart));
-            OnPropertyChanged(nameof(TrackedItems));
+            OnPropertyChanged(nameof(Stop.EstimatedTimeLocal));
+            OnPropertyChanged(nameof(Stop.EstimatedTimeAdjustedLocal));
+            OnPropertyChanged(nameof(Stop.IsLate));
+            OnPropertyChanged(nameof(Stop.IsEarly));
+            OnPropertyChanged(nameof(Stop.MinutesLate));
+            OnPropertyChanged(nameof(Stop.MinutesEarly));
+            OnPropertyChanged(nameof(Stop.IsWithinTimeWindowStart));
+            OnPropertyChanged(nameof(Stop.PickupDelivery.TrackedItems));
             OnPropertyChanged(nameof(PhotoUrls));
             OnPropertyChanged(nameof(HasPhoto));
             OnPropertyChanged(nameof(DeliveringStop));
@@ -964,7 +964,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
 
         private void OnTrackedItemsSaved(object sender, EventArgs e)
         {
-            OnPropertyChanged(nameof(TrackedItems));
+            OnPropertyChanged(nameof(Stop.PickupDelivery.TrackedItems));
             OnPropertyChanged(nameof(HasRegisteredTrackedItems));
         }
 

@@ -233,7 +233,7 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 
         public void RaisePropertiesChanged()
         {
-            _logger.Trace("Updating properties for {model}", nameof(LoadScanDeliveryViewModel));
+            _logger.Trace("Updating properties for {model}", nameof(LoadScanAllDeliveriesViewModel));
             OnPropertyChanged(nameof(ScannedParcels));
             OnPropertyChanged(nameof(CodesToScan));
             OnPropertyChanged(nameof(ScanProgress));

@@ -1,4 +1,3 @@
-using Dorvetec.Driver.App.Helpers;
 using Dorvetec.Driver.App.ViewModels.Delivery;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -8,13 +7,14 @@ namespace Dorvetec.Driver.App.Views.Delivery
 {
     public partial class DrivingList : ContentPage
     {
-        public DrivingList ()
+        /// <summary>
+        /// Group header: a button that expands or collapses the group, and its title with the count.
+        /// </summary>
+        private void CreateGroupHeaderTemplate ()
         {
-			InitializeComponent ();
-
             // The template factory runs once per realized cell, so each group header gets its own
             // stack, icon and button; nothing here is shared between rows.
-            this.DeliveriesList.ItemTemplate = new DataTemplate(() =>
+            this.DeliveriesList.GroupHeaderTemplate = new DataTemplate(() =>
             {
                 // The colour is read when the cell is built; cells already shown keep the old
                 // value after a theme change.

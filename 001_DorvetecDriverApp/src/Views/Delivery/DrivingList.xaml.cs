@@ -16,6 +16,7 @@ namespace Dorvetec.Driver.App.Views.Delivery
         {
             _logger = LogManager.GetLogger(GetType().Name);
             InitializeComponent();
+            CreateGroupHeaderTemplate();
             this.SetViewModel<DrivingListViewModel>(vm => ViewModel = vm);
         }
 

@@ -2,6 +2,7 @@ using System;
 using NLog;
 using ZXing.Mobile;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 using System.Collections.Generic;
 using Dorvetec.Driver.App.Services.UI;
 using Dorvetec.Driver.App.ViewModels.Delivery;
@@ -10,6 +11,7 @@ using Xamarin.Essentials;
 
 namespace Dorvetec.Driver.App.Views.Delivery
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PickupTagScanView : ContentPage
     {
         readonly ILogger _logger;

@@ -34,7 +34,7 @@ namespace Dorvetec.Driver.App.Views.Delivery
 		{
             _logger = LogManager.GetLogger(this.GetType().Name);
             InitializeComponent ();
-            this.SetViewModel(vm => ViewModel = vm);
+            this.SetViewModel<ScanPickupTagViewModel>(vm => ViewModel = vm);
             // SummaryUpdated puts focus back on the hidden input so the next wedge scan lands
             // there. It is subscribed once here but removed in OnDisappearing, so focus stops
             // following updates after the page reappears.

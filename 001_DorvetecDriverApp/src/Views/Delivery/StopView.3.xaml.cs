@@ -1,9 +1,6 @@
 using System.Timers;
-using ProgressRing.Forms.Plugin;
 using Dorvetec.Driver.App.Constants;
 using Dorvetec.Driver.App.Models;
-using Dorvetec.Driver.App.Navigation;
-using Dorvetec.Driver.App.Services.Interfaces;
 using Dorvetec.Driver.App.ViewModels;
 using Dorvetec.Driver.App.ViewModels.Delivery;
 using Xamarin.Essentials;
@@ -12,7 +9,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Dorvetec.Driver.App.Views.Delivery
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class StopView : ContentPage
     {
         /// <summary>
@@ -76,9 +72,11 @@ namespace Dorvetec.Driver.App.Views.Delivery
             consumerCommentLabel.SetBinding(IsVisibleProperty, nameof(StopViewModel.HasConsumerComment));
             consumerCommentLabel.SetBinding(Label.TextProperty, nameof(StopViewModel.ConsumerInformationText));
             infoLayout.Children.Add(consumerCommentLabel);
+            consumerCommentLabel.GestureRecognizers.Add(CreateTap(ConsumerInfo_Tapped));
 
             var haulierCommentLabel = new Label();
             haulierCommentLabel.SetBinding(Label.TextProperty, "Stop.PickupDelivery.HaulierComment");
+            haulierCommentLabel.GestureRecognizers.Add(CreateTap(HaulierComment_Tapped));
             layout.Children.Add(haulierCommentLabel);
 
             // The label above and this editor bind to the same property, so text typed here also
@@ -89,6 +87,7 @@ namespace Dorvetec.Driver.App.Views.Delivery
 
             var extraInfoLabel = new Label();
             extraInfoLabel.SetBinding(Label.TextProperty, "Stop.PickupDelivery.ExtraInfo");
+            extraInfoLabel.GestureRecognizers.Add(CreateTap(ExtraInfo_Tapped));
             layout.Children.Add(extraInfoLabel);
 
             var extraInfoEditor = new Editor();
@@ -106,6 +105,7 @@ namespace Dorvetec.Driver.App.Views.Delivery
             layout.Children.Add(weightEntry);
 
             var messagesButton = new Button();
+            messagesButton.SetBinding(Button.TextProperty, Translate("DeliveryView_Messages"));
             messagesButton.SetBinding(Button.CommandProperty, nameof(StopViewModel.OpenMessagesCommand));
             messagesButton.SetBinding(IsVisibleProperty, nameof(StopViewModel.HasMessages));
             layout.Children.Add(messagesButton);

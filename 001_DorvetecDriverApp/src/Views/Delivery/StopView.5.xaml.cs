@@ -1,3 +1,5 @@
+using Xamarin.Forms;
+
 namespace Dorvetec.Driver.App.Views.Delivery {
     public partial class StopView : global::Xamarin.Forms.ContentPage {
 

@@ -4,11 +4,12 @@ using Xamarin.Forms.Xaml;
 
 namespace Dorvetec.Driver.App.Views.Delivery
 {
-  [XamlCompilation(XamlCompilationOptions.Compile)]
   public partial class StopView : ContentPage
   {
     private sealed partial class ParcelSummaryTemplate
     {
+      internal object[] parentValues;
+
       /// <summary>
       /// Builds one parcel row as a ViewCell whose bindings resolve against the parcel item that
       /// the list sets as the cell's binding context.

@@ -21,7 +21,7 @@ namespace Dorvetec.Driver.App.Views.Delivery
 
             InitializeComponent();
 
-            this.SetViewModel(vm => ViewModel = vm);
+            this.SetViewModel<StopViewModel>(vm => ViewModel = vm);
         }
 
         public StopViewModel ViewModel

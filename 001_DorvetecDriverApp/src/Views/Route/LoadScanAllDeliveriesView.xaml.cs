@@ -10,7 +10,6 @@ using ZXing.Mobile;
 
 namespace Dorvetec.Driver.App.Views.Route
 {
-    [XamlFilePath("Views/Route/LoadScanAllDeliveriesView.xaml")]
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LoadScanAllDeliveriesView : ContentPage
     {

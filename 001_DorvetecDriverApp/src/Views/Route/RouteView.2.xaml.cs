@@ -1,23 +1,14 @@
 using Dorvetec.Driver.App.Extensions;
-using Dorvetec.Driver.App.Exceptions;
 using Dorvetec.Driver.App.Models;
-using Dorvetec.Driver.App.Services.Route;
 using Dorvetec.Driver.App.Styling;
 using Dorvetec.Driver.App.ViewModels.Route;
 using System;
-using Dorvetec.Driver.App.Models.Enums;
-using Dorvetec.Driver.App.Resources;
-using Dorvetec.Driver.App.Services.GoogleMaps;
-using Dorvetec.Driver.App.Services.PhotoCapturing;
-using Dorvetec.Driver.App.Services.Scan;
-using Dorvetec.Driver.App.Services.Signature;
 using Lottie.Forms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace Dorvetec.Driver.App.Views.Route
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class RouteView : ContentPage
     {
         /// <summary>
@@ -215,6 +206,21 @@ namespace Dorvetec.Driver.App.Views.Route
             }
 
             return ((IMarkupExtension<BindingBase>)extension).ProvideValue(null);
+        }
+
+        /// <summary>
+        /// One stop row: the consumer, the address, the delivery window, the ETA and the status.
+        /// </summary>
+        private static ViewCell LoadStopTemplate()
+        {
+            var layout = new StackLayout { Padding = new Thickness(12, 6), Spacing = 2 };
+            foreach (var path in new[] { "PickupDelivery.ConsumerDetails.Name", "PickupDelivery.DeliveryAddressString", "DeliveryWindow", "EtaHour", "Status" })
+            {
+                var label = new Label();
+                label.SetBinding(Label.TextProperty, path);
+                layout.Children.Add(label);
+            }
+            return new ViewCell { View = layout };
         }
 
         private static Label CreateSummaryLabel(string captionKey, string valuePath)

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using NLog;
-using Dorvetec.Driver.App.Helpers;
 using Dorvetec.Driver.App.ViewModels.Route;
 using Xamarin.Essentials;
 using Xamarin.Forms;
