@@ -8,5 +8,17 @@ namespace Dorvetec.Driver.App.Droid {
 		{
 			global::Android.Runtime.ResourceIdManager.UpdateIdValues ();
 		}
+
+		public partial class Style
+		{
+			static Style ()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues ();
+			}
+
+			private Style ()
+			{
+			}
+		}
 	}
 }

@@ -285,7 +285,7 @@ namespace Dorvetec.Driver.App.Views
 
             header.Children.Add(new Label
             {
-                FontFamily = (string)Application.Current.Resources["MaterialFontFamily"],
+                FontFamily = (OnPlatform<string>)Application.Current.Resources["MaterialFontFamily"],
                 Text = "\uF2FC"
             });
 

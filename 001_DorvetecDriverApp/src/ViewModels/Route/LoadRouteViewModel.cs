@@ -142,10 +142,9 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 
 		public bool CanContinueScanning => CanGoBackToScanning();
 		/// <summary>
-		/// This reads Route without a null check, so it must not be evaluated before a route
-		/// exists.
+		/// False while there is no route; the route page binds it before the first fetch.
 		/// </summary>
-		public bool ShowLoadRouteButtonOnly => Route.NextCommandText == AppTranslations.RouteView_Load;
+		public bool ShowLoadRouteButtonOnly => Route?.NextCommandText == AppTranslations.RouteView_Load;
 		public double TotalWeight => Deliveries.Sum(x => x.PickupDelivery.Weight);
 		#endregion
 

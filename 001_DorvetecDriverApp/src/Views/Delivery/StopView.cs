@@ -25,7 +25,7 @@ namespace Dorvetec.Driver.App.Views.Delivery
         Label scannedIcon = new Label
         {
           TextColor = Color.Green,
-          FontFamily = (string) FindResource("MaterialFontFamily"),
+          FontFamily = (OnPlatform<string>) FindResource("MaterialFontFamily"),
           Text = "\uF5E0",
           FontSize = 20
         };
@@ -35,7 +35,7 @@ namespace Dorvetec.Driver.App.Views.Delivery
         Label addedIcon = new Label
         {
           TextColor = Color.Orange,
-          FontFamily = (string) FindResource("MaterialFontFamily"),
+          FontFamily = (OnPlatform<string>) FindResource("MaterialFontFamily"),
           Text = "\uF417",
           FontSize = 20
         };

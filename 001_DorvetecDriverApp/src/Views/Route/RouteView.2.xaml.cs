@@ -209,12 +209,13 @@ namespace Dorvetec.Driver.App.Views.Route
         }
 
         /// <summary>
-        /// One stop row: the consumer, the address, the delivery window, the ETA and the status.
+        /// One stop row: the consumer, the address (or the service point's), the delivery window,
+        /// the ETA and the status.
         /// </summary>
         private static ViewCell LoadStopTemplate()
         {
             var layout = new StackLayout { Padding = new Thickness(12, 6), Spacing = 2 };
-            foreach (var path in new[] { "PickupDelivery.ConsumerDetails.Name", "PickupDelivery.DeliveryAddressString", "DeliveryWindow", "EtaHour", "Status" })
+            foreach (var path in new[] { "PickupDelivery.ConsumerDetails.Name", "PickupDelivery.DeliveryAddressString", "ServicePoint.AddressString", "DeliveryWindow", "EtaHour", "Status" })
             {
                 var label = new Label();
                 label.SetBinding(Label.TextProperty, path);
