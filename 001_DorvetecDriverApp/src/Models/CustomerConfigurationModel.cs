@@ -10,12 +10,12 @@ namespace Dorvetec.Driver.App.Models
         public string CustomerId { get; set; }
         public string HaulierId { get; set; }
         /// <summary>
-        /// Delivery and Pickup start as empty objects so callers can read nested settings without
-        /// null checks; ManualDriving has no default and may be null.
+        /// Delivery, Pickup and ManualDriving start as empty objects so callers can read nested
+        /// settings without null checks.
         /// </summary>
         public DeliveryConfiguration Delivery { get; set; } = new DeliveryConfiguration();
         public PickupConfiguration Pickup { get; set; } = new PickupConfiguration();
-        public Setting ManualDriving { get; set; }
+        public Setting ManualDriving { get; set; } = new Setting();
     }
 
     /// <summary>

@@ -133,6 +133,9 @@ namespace Dorvetec.Driver.App.Services
                 _logger.Info("Fetching token");
                 token = await _tokenApi.LoginAsync(new TokenRequest(userName, password));
                 await SetTokenAsync(token);
+                // The saved login that HasSavedLogin and SilentLoginAsync read.
+                Preferences.Set("username", userName);
+                Preferences.Set("password", password);
             }
             catch
             {
@@ -144,9 +147,9 @@ namespace Dorvetec.Driver.App.Services
 
                 Preferences.Set("username", "");
                 Preferences.Set("password", "");
+                Authenticated = false;
+                return;
             }
-            // This runs after the catch as well; on a failed login token is still null here, so
-            // reading its AccessToken throws.
             Authenticated = true;
             AppCenter.SetUserId(userName);
             // The user's display name and haulier id come from claims inside the access token's

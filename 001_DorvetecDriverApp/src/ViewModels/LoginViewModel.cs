@@ -250,6 +250,7 @@ namespace Dorvetec.Driver.App.ViewModels
             finally
             {
                 _dialogService.HideLoading();
+                IsAuthenticating = false;
             }
             _logger.Trace("End login user");
         }

@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Acr.UserDialogs;
+using Dorvetec.Driver.Backend;
+using Dorvetec.Driver.Launcher;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Xamarin.Essentials;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Dorvetec.Driver.App.Tests
+{
+    /// <summary>
+    /// The app as the launcher runs it: the back-end stand-in at the app's BaseAddress setting and MainActivity on
+    /// the host stand-in, with an app data folder of its own.
+    /// </summary>
+    public sealed class AppRun : IDisposable
+    {
+        private readonly WebApplication _backend;
+
+        public string AppData { get; } = Directory.CreateTempSubdirectory().FullName;
+
+        public Phone Phone { get; private set; }
+
+        public BackendState Server => _backend.Services.GetRequiredService<BackendState>();
+
+        public AppRun()
+        {
+            using var settings = new StreamReader(typeof(App).Assembly.GetManifestResourceStream("Dorvetec.Driver.App.appsettings.json"));
+            _backend = BackendApp.Create(new[] { "--urls", (string)JObject.Parse(settings.ReadToEnd())["BaseAddress"] });
+            _backend.StartAsync().Wait();
+            Start();
+        }
+
+        /// <summary>
+        /// Starts the app as a new process would: its static pages and events back at their start values.
+        /// </summary>
+        public void Start()
+        {
+            Phone?.Dispose();
+            var statics = typeof(App).Assembly.GetTypes()
+                .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                .Where(f => !f.IsLiteral && !f.IsInitOnly && (f.Name == "_instance" || typeof(Delegate).IsAssignableFrom(f.FieldType)));
+            foreach (var field in statics)
+            {
+                field.SetValue(null, null);
+            }
+            DeviceHost.Position = null;
+            Phone = new Phone();
+            Phone.Start(AppData);
+        }
+
+        /// <summary>
+        /// Waits until the text is on the screen.
+        /// </summary>
+        public void See(string text, int ms = 20000)
+        {
+            Assert.True(Phone.WaitFor(text, ms), $"'{text}' is not on the screen:\n{Phone.Screen}");
+        }
+
+        public void Tap(string text)
+        {
+            See(text);
+            Assert.True(Phone.Tap(text), $"Nothing reacts to '{text}':\n{Phone.Screen}");
+        }
+
+        public void Type(string element, string text)
+        {
+            See(element);
+            Assert.True(Phone.Type(Phone.Elements.First(e => e.Text.Contains(element)).Number, text));
+        }
+
+        /// <summary>
+        /// Waits for a dialog offering the choice, then answers it (with text for a prompt).
+        /// </summary>
+        public void Pick(string choice, string text = null)
+        {
+            Assert.True(Phone.WaitFor(() => UserDialogs.Pending?.Choices.Contains(choice) == true, 20000), $"No dialog offers '{choice}':\n{Phone.Screen}");
+            Assert.True(Phone.Pick(Array.IndexOf(UserDialogs.Pending.Choices, choice) + 1, text));
+        }
+
+        /// <summary>
+        /// From the login page of a first start to the route page.
+        /// </summary>
+        public void LogIn(string userName = "anna@example.com", string password = "anna123", bool scanningUnit = false)
+        {
+            Pick(scanningUnit ? "Yes" : "No");
+            Type("Email", userName);
+            Type("Password", password);
+            Tap("<Log in>");
+            See("[RouteView]");
+        }
+
+        public void Dispose()
+        {
+            Phone.Dispose();
+            _backend.StopAsync().Wait();
+            Directory.Delete(AppData, true);
+        }
+    }
+}

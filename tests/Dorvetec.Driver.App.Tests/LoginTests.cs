@@ -1,0 +1,92 @@
+using System.Linq;
+using Acr.UserDialogs;
+using Dorvetec.Driver.App.Services;
+using Dorvetec.Driver.App.ViewModels;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Dorvetec.Driver.App.Tests
+{
+    public class LoginTests
+    {
+        private static T Get<T>() => (T)Startup.ServiceProvider.GetService(typeof(T));
+
+        [Fact]
+        public void FirstStartShowsTheLoginPage()
+        {
+            using var app = new AppRun();
+
+            app.See("[LoginView]");
+            app.See("[Email: ]");
+            app.See("[Password: ]");
+            app.See("switch off");
+            app.See("<Log in>");
+        }
+
+        [Fact]
+        public void LogInOpensTheRoutePageAndTheNextStartGoesStraightThere()
+        {
+            using var app = new AppRun();
+            app.Pick("No");
+            app.Type("Email", "anna@example.com");
+            app.Type("Password", "anna123");
+            app.Tap("switch off");
+            app.Tap("<Log in>");
+
+            app.See("Load route R101");
+            Assert.True(app.Phone.Run(() => Application.Current.MainPage is NavigationPage));
+            Assert.Contains("Your position is shared while you drive a route", UserDialogs.Toasts);
+            Assert.Equal("Anna Berg", Get<UserStore>().Name);
+
+            app.Start();
+            app.See("Load route R101");
+            Assert.Equal("anna@example.com", Get<UserStore>().StoredUserName);
+        }
+
+        [Fact]
+        public void RefusedLoginsLeaveTheLoginPageReadyForTheNextTry()
+        {
+            using var app = new AppRun();
+            app.Pick("Yes");
+            var viewModel = Get<LoginViewModel>();
+
+            app.Tap("<Log in>");
+            app.Type("Email", "anna");
+            app.Type("Password", "anna123");
+            app.Tap("<Log in>");
+            Assert.True(app.Phone.WaitFor(() => UserDialogs.Toasts.Contains("The user name must be an email address"), 5000));
+
+            app.Type("Email", "anna@example.com");
+            app.Type("Password", "wrong");
+            app.Tap("<Log in>");
+            Assert.True(app.Phone.WaitFor(() => viewModel.IsBadLogin && viewModel.IsLoginEnabled, 10000));
+            Assert.False(Get<UserStore>().HasSavedLogin);
+            Assert.Equal("ExternalUnit", Preferences.Get("scanMode", ""));
+
+            app.Type("Password", "anna123");
+            app.Tap("<Log in>");
+            app.See("[RouteView]");
+        }
+
+        [Fact]
+        public void LogOutAsksFirstAndReturnsToTheLoginPage()
+        {
+            using var app = new AppRun();
+            app.LogIn();
+
+            app.Tap("image logo.png");
+            app.Pick("Log out");
+            app.Pick("No");
+            app.See("[RouteView]");
+
+            app.Tap("image logo.png");
+            app.Pick("Log out");
+            Assert.Equal("Do you want to log out?", UserDialogs.Pending.Message);
+            app.Pick("Yes");
+            app.See("[LoginView]");
+            Assert.False(Get<UserStore>().HasSavedLogin);
+            Assert.Equal("", Preferences.Get("token", ""));
+        }
+    }
+}
