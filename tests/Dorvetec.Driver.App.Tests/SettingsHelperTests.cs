@@ -47,5 +47,16 @@ namespace Dorvetec.Driver.App.Tests
             Assert.True(settings.SkipParcelScan(Delivery("C1", "Y")));
             Assert.False(settings.SkipParcelScan(Delivery("unknown customer", "Y")));
         }
+
+        [Fact]
+        public void WithoutConfigurationsARouteIsGuidedAndScanned()
+        {
+            var settings = new SettingsHelper(new ConfigurationsApi());
+
+            settings.InitRouteSettings(new List<Stop> { Delivery("C1", "X") });
+
+            Assert.True(settings.GuidedDriving);
+            Assert.True(settings.LoadScanRoute);
+        }
     }
 }
