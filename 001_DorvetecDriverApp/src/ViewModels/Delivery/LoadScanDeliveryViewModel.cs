@@ -333,9 +333,9 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
                 if (CurrentStop.PickupDelivery.ScanData.Loaded == null)
                     CurrentStop.PickupDelivery.ScanData.Loaded = new List<string>();
 
-                // Appends the current stop's scanned codes to Loaded before the upload. This local
-                // state stays changed even if the save below fails.
-                CurrentStop.PickupDelivery.ScanData.Loaded.AddRange(CurrentDeliveryScannedCodes.Select(x => x.ParcelId));
+                // Loaded becomes the current stop's scanned codes (which Init seeded from Loaded)
+                // before the upload. This local state stays changed even if the save below fails.
+                CurrentStop.PickupDelivery.ScanData.Loaded = CurrentDeliveryScannedCodes.Select(x => x.ParcelId).ToList();
                 _dialogService.ShowLoading(AppTranslations.common_Saving);
                 // Blocks OnScannedAsync while awaiting the server, so scans cannot change the list
                 // mid-save.

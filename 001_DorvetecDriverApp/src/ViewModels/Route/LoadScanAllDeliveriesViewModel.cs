@@ -303,10 +303,10 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 
             foreach (var delivery in deliveryModelsUsed)
             {
-                // Appends onto Loaded, which OnScannedAsync has already filled, so the same
-                // barcode can appear in the list more than once.
-                delivery.PickupDelivery.ScanData.Loaded.AddRange(
-                    ScannedParcels.Where(x => x.DeliveryId == delivery.Id).Select(x => x.Barcode));
+                // Loaded becomes the delivery's scans as listed here, so codes OnScannedAsync has
+                // already added are not sent twice, and undone scans are dropped.
+                delivery.PickupDelivery.ScanData.Loaded =
+                    ScannedParcels.Where(x => x.DeliveryId == delivery.Id).Select(x => x.Barcode).ToList();
 
                 try
                 {

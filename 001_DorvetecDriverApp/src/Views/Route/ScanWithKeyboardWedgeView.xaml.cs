@@ -49,9 +49,6 @@ namespace Dorvetec.Driver.App.Views.Route
             InitializeComponent();
 
             this.SetViewModel<LoadScanDeliveryViewModel>(vm => ViewModel = vm);
-            // Refocus the hidden entry after every summary update so wedge keystrokes keep landing
-            // in it.
-            ViewModel.SummaryUpdated += FocusBarcodeInput;
         }
 
         protected override void OnAppearing()
@@ -68,6 +65,9 @@ namespace Dorvetec.Driver.App.Views.Route
                 async (sr, args) => await ViewModel.OnScannedAsync(args.Barcode)
             );
 
+            // Refocus the hidden entry after every summary update so wedge keystrokes keep landing
+            // in it.
+            ViewModel.SummaryUpdated += FocusBarcodeInput;
             ViewModel.Init();
             ViewModel.RaisePropertiesChanged();
         }
@@ -80,8 +80,7 @@ namespace Dorvetec.Driver.App.Views.Route
 
             MessagingCenter.Unsubscribe<IScanningReceiver, IOnScannedArgs>(this, "SCAN");
 
-            // This handler is attached once, in the constructor. With a cached Instance, showing
-            // the page again after it disappears leaves refocusing off.
+            // Attached again in OnAppearing, so the cached Instance refocuses each time it is shown.
             ViewModel.SummaryUpdated -= FocusBarcodeInput;
         }
 
