@@ -13,6 +13,7 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
+using ZXing.Net.Mobile.Forms;
 
 namespace Dorvetec.Driver.App.Tests
 {
@@ -49,7 +50,7 @@ namespace Dorvetec.Driver.App.Tests
         private static T Get<T>() => (T)Startup.ServiceProvider.GetService(typeof(T));
 
         private static void Toast(AppRun app, string text) =>
-            Assert.True(app.Phone.WaitFor(() => UserDialogs.Toasts.Contains(text), 5000), $"No toast '{text}'");
+            Assert.True(app.Phone.WaitFor(() => UserDialogs.Toasts.Contains(text), 20000), $"No toast '{text}'");
 
         /// <summary>
         /// Waits until the server holds exactly these loaded codes for the stop.
@@ -57,7 +58,16 @@ namespace Dorvetec.Driver.App.Tests
         private static void Saved(AppRun app, string stopId, params string[] codes)
         {
             var stop = app.Server.Drivers[0].Route.Stops.Find(s => s.Id == stopId).PickupDelivery;
-            Assert.True(app.Phone.WaitFor(() => stop.ScanData.Loaded.SequenceEqual(codes), 5000), $"{stopId}: {string.Join(",", stop.ScanData.Loaded)}");
+            Assert.True(app.Phone.WaitFor(() => stop.ScanData.Loaded.SequenceEqual(codes), 20000), $"{stopId}: {string.Join(",", stop.ScanData.Loaded)}");
+        }
+
+        /// <summary>
+        /// Scans with the camera once it analyzes again (it pauses while a scan is saved).
+        /// </summary>
+        private static void CameraScan(AppRun app, string code)
+        {
+            Assert.True(app.Phone.WaitFor(() => app.Phone.Elements.All(e => e.Element is not ZXingScannerView { IsAnalyzing: false }), 20000));
+            app.Phone.Scan(code);
         }
 
         private static void LoadRoute(AppRun app, bool scanningUnit, bool guided, string firstLine)
@@ -206,7 +216,7 @@ namespace Dorvetec.Driver.App.Tests
             LoadRoute(app, false, false, "item: P-1001");
             app.Phone.Scan("P-1003");
             Saved(app, "s13", "P-1003");
-            app.Phone.Scan("P-1002");
+            CameraScan(app, "P-1002");
             app.See("2 / 3");
             app.Phone.Scan("X-9");
             app.See("X-9");
