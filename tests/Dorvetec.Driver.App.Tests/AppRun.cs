@@ -85,15 +85,15 @@ namespace Dorvetec.Driver.App.Tests
         }
 
         /// <summary>
-        /// From the login page of a first start to the route page.
+        /// From the login page of a first start to the route page (or the page a started route opens).
         /// </summary>
-        public void LogIn(string userName = "anna@example.com", string password = "anna123", bool scanningUnit = false)
+        public void LogIn(string userName = "anna@example.com", string password = "anna123", bool scanningUnit = false, string page = "[RouteView]")
         {
             Pick(scanningUnit ? "Yes" : "No");
             Type("Email", userName);
             Type("Password", password);
             Tap("<Log in>");
-            See("[RouteView]");
+            See(page);
         }
 
         public void Dispose()
