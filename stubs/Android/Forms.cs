@@ -190,6 +190,8 @@ namespace Xamarin.Forms.Platform.Android
             {
                 if (e.PropertyName == nameof(Application.MainPage))
                 {
+                    // A new main page starts a new navigation model, as Android's Platform.SetPage does: the modal pages go.
+                    ((List<Page>)application.NavigationProxy.ModalStack).Clear();
                     UpdateShownPage();
                 }
             };

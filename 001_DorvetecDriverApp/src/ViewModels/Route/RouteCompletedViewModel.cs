@@ -100,8 +100,7 @@ namespace Dorvetec.Driver.App.ViewModels.Route
                 if (response != null)
                 {
                     // Fields are set on the existing Summary object rather than replacing it, so
-                    // the Summary setter is not called and DidReceiveFiveStars gets no change
-                    // notice from here.
+                    // the Summary setter is not called; DidReceiveFiveStars is announced below.
                     Summary.AverageInTimePercent = response.AverageInTimePercent;
                     Summary.AverageRating = response.AverageRating;
                     Summary.NumberOfRatingsReceived = response.NumberOfRatingsReceived;
@@ -125,6 +124,7 @@ namespace Dorvetec.Driver.App.ViewModels.Route
                 OnPropertyChanged(nameof(DidLoad));
                 // Needed because the Summary fields were changed in place.
                 OnPropertyChanged(nameof(Summary));
+                OnPropertyChanged(nameof(DidReceiveFiveStars));
                 _dialogService.HideLoading();
             }
             catch (Exception e)
