@@ -3,6 +3,7 @@ using Xamarin.Forms;
 using Dorvetec.Driver.App.Views.Route;
 using Dorvetec.Driver.App.Services;
 using Dorvetec.Driver.App.Services.Logging;
+using Dorvetec.Driver.App.Services.Settings;
 using Dorvetec.Driver.App.Services.Tracking;
 using Dorvetec.Driver.App.Styling;
 using Xamarin.Forms.Xaml;
@@ -63,9 +64,14 @@ namespace Dorvetec.Driver.App
 			DynamicTheme.Load();
 
 			// The first page depends on a saved login: the route view inside a themed navigation
-			// bar, otherwise the login view.
-			MainThread.BeginInvokeOnMainThread(() =>
+			// bar, otherwise the login view. A saved login skips the login view, so the haulier
+			// configuration that the login view loads is loaded here.
+			MainThread.BeginInvokeOnMainThread(async () =>
 			{
+				if (userStore.HasSavedLogin)
+				{
+					await ((SettingsHelper)Startup.ServiceProvider.GetService(typeof(SettingsHelper))).LoadHaulierConfiguration();
+				}
 				MainPage = userStore.HasSavedLogin ? (Page) new NavigationPage(RouteView.Instance)
 				{
 					BarBackgroundColor =  DynamicTheme.HeaderColor

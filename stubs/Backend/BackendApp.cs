@@ -141,7 +141,7 @@ namespace Dorvetec.Driver.Backend
                 RouteOf(c, routeId) is { } route ? Results.Ok(route.Stops) : Results.NotFound());
 
             app.MapGet("/v1/routes/my-route", (HttpContext c) =>
-                Me(c).Route is { Status: not "completed" } route ? Results.Ok(route) : Results.NotFound());
+                Me(c).Route is { } route ? Results.Ok(route) : Results.NotFound());
 
             app.MapGet("/v1/routes/{routeId}/stops/{stopId}", (HttpContext c, string routeId, string stopId) =>
                 StopIn(c, routeId, stopId) is { } stop ? Results.Ok(stop) : Results.NotFound());

@@ -88,5 +88,17 @@ namespace Dorvetec.Driver.App.Tests
             Assert.False(Get<UserStore>().HasSavedLogin);
             Assert.Equal("", Preferences.Get("token", ""));
         }
+
+        [Fact]
+        public void AStartWithASavedLoginLoadsTheHauliersSettings()
+        {
+            using var app = new AppRun();
+            app.Server.Drivers.Find(d => d.UserName == "bo@example.com").Route.Status = "started";
+            app.LogIn("bo@example.com", "bo123", page: "[DrivingList]");
+
+            app.Start();
+
+            app.See("[DrivingList]");
+        }
     }
 }

@@ -50,7 +50,7 @@ namespace Dorvetec.Driver.App.Tests
             app.See("animation 292-5-stars.json");
             route.Status = "completed";
             app.Tap("<Close>");
-            app.See("Waiting for a route");
+            app.See("R202 [RouteView]");
         }
 
         [Fact]
