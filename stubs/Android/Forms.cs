@@ -190,6 +190,10 @@ namespace Xamarin.Forms.Platform.Android
             {
                 if (e.PropertyName == nameof(Application.MainPage))
                 {
+                    // A new main page gets a new platform without the old modals, as on Android.
+                    var modals = (List<Page>)application.NavigationProxy.ModalStack;
+                    modals.ForEach(modal => modal.Parent = null);
+                    modals.Clear();
                     UpdateShownPage();
                 }
             };

@@ -149,7 +149,7 @@ namespace Dorvetec.Driver.Launcher
             return false;
         });
 
-        public bool Tap(string text) => Tap(Find(text));
+        public bool Tap(string text) => Run(() => Tap(Find(text)));
 
         /// <summary>A long press on button n: Pressed, held for 1.2 s, Released.</summary>
         public bool Hold(int n)
@@ -164,7 +164,7 @@ namespace Dorvetec.Driver.Launcher
             return true;
         }
 
-        /// <summary>Types into entry or editor n and completes it (Enter), or picks the item named text on picker n.</summary>
+        /// <summary>Types into entry or editor n and completes it (Enter), picks the item named text on picker n, or draws text points on signature pad n.</summary>
         public bool Type(int n, string text) => Run(() =>
         {
             switch (Find(n).Element)
@@ -179,6 +179,9 @@ namespace Dorvetec.Driver.Launcher
                     return true;
                 case Picker picker when picker.Items.Contains(text):
                     picker.SelectedIndex = picker.Items.IndexOf(text);
+                    return true;
+                case SignaturePadView pad when int.TryParse(text, out var count):
+                    pad.Points = Enumerable.Range(1, count).Select(i => new Point(i, i % 2 * 10));
                     return true;
             }
             return false;
@@ -383,7 +386,7 @@ namespace Dorvetec.Driver.Launcher
                 var inner = new List<string>();
                 var tap = Add(items, element, null);
                 element.LogicalChildren.ToList().ForEach(child => Walk(child, items, inner));
-                tap.Text = "tap: " + (inner.Count > 0 ? string.Join(" ", inner) : Source((element as Image)?.Source));
+                tap.Text = "tap: " + (inner.Count > 0 ? string.Join(" ", inner) : Source((element as Image ?? element.LogicalChildren.OfType<Image>().FirstOrDefault())?.Source));
                 words?.AddRange(inner);
                 return;
             }

@@ -200,11 +200,12 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             // ScanData must exist before any getter runs, because the getters dereference it
             // without null checks.
             CurrentStop.PickupDelivery.ScanData ??= new DeliveryScanData();
+            ParcelsLeft.Clear();
             if (CurrentStop.GetStopAction() == "delivering" && CurrentStop.PickupDelivery.ScanData.Loaded != null)
             {
                 // Builds the outstanding list from expected parcels not yet scanned, so reopening
-                // a stop resumes where it left off. Init adds to ParcelsLeft without clearing it,
-                // so calling it twice duplicates entries.
+                // a stop resumes where it left off. ParcelsLeft is cleared first, so a reused page
+                // lists only the current stop's parcels.
                 ParcelsLeft.AddRange(CurrentStop.PickupDelivery.ScanData.Loaded.Where(x => !x.Contains("#Pickup") && !CurrentStop.PickupDelivery.ScanData.Scanned.Contains(x)));
                 _logger.Info("Added parcels to scan: " + string.Join(",", ParcelsLeft) + " to ParcelsLeft");
             }

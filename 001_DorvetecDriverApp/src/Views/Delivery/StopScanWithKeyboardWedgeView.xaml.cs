@@ -30,8 +30,8 @@ namespace Dorvetec.Driver.App.Views.Delivery
         }
 
         /// <summary>
-        /// One shared page is reused, so the constructor and ViewModel.Init run once and view-model
-        /// state carries over between visits.
+        /// One shared page is reused, so the constructor runs once; ViewModel.Init runs on every
+        /// appearance for the stop that is current then.
         /// </summary>
         public static StopScanWithKeyboardWedgeView Instance =>
             _instance ?? (_instance = new StopScanWithKeyboardWedgeView());
@@ -41,7 +41,6 @@ namespace Dorvetec.Driver.App.Views.Delivery
             _logger = LogManager.GetLogger(GetType().Name);
             InitializeComponent();
             this.SetViewModel<ViewModels.Delivery.StopScanViewModel>(vm => ViewModel = vm);
-            ViewModel.Init();
             ViewModel.SummaryUpdated += FocusBarcodeInput;
         }
 
@@ -58,6 +57,7 @@ namespace Dorvetec.Driver.App.Views.Delivery
             });
 
             // Refreshes bindings, since a reused page may show stale values.
+            ViewModel.Init();
             ViewModel.RaisePropertiesChanged();
         }
 
