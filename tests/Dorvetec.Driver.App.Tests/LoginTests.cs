@@ -2,6 +2,7 @@ using System.Linq;
 using Acr.UserDialogs;
 using Dorvetec.Driver.App.Services;
 using Dorvetec.Driver.App.ViewModels;
+using Dorvetec.Driver.App.ViewModels.Route;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
@@ -99,6 +100,9 @@ namespace Dorvetec.Driver.App.Tests
             app.Start();
 
             app.See("[DrivingList]");
+            var routePage = Get<LoadRouteViewModel>();
+            Assert.True(app.Phone.WaitFor(() => !routePage.IsGettingRoute, 10000));
+            Assert.False(routePage.CheckForRoute);
         }
     }
 }

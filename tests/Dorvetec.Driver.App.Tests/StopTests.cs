@@ -7,6 +7,7 @@ using Dorvetec.Driver.App.Services;
 using Dorvetec.Driver.App.Services.Settings;
 using Dorvetec.Driver.Backend;
 using Xamarin.Essentials;
+using Xamarin.Forms;
 using Xunit;
 
 namespace Dorvetec.Driver.App.Tests
@@ -34,16 +35,24 @@ namespace Dorvetec.Driver.App.Tests
             }
             prepare?.Invoke(app.Server);
             app.Phone.Gps(lat, lon);
-            app.Pick(scanningUnit ? "Yes" : "No");
-            app.Type("Email", user + "@example.com");
-            app.Type("Password", user + "123");
-            app.Tap("<Log in>");
+            try
+            {
+                app.Pick(scanningUnit ? "Yes" : "No");
+                app.Type("Email", user + "@example.com");
+                app.Type("Password", user + "123");
+                app.Tap("<Log in>");
+            }
+            catch
+            {
+                app.Dispose();
+                throw;
+            }
             return app;
         }
 
         private static T Get<T>() => (T)Startup.ServiceProvider.GetService(typeof(T));
 
-        private static Stop StopOf(BackendState server, string id) => server.Drivers.SelectMany(d => d.Route.Stops).Single(s => s.Id == id);
+        private static Stop StopOf(BackendState server, string id) => server.Drivers.Where(d => d.Route != null).SelectMany(d => d.Route.Stops).Single(s => s.Id == id);
 
         private static void Toast(AppRun app, string text) =>
             Assert.True(app.Phone.WaitFor(() => UserDialogs.Toasts.Contains(text), 10000), $"No toast '{text}':\n{app.Phone.Screen}");
@@ -84,6 +93,8 @@ namespace Dorvetec.Driver.App.Tests
             app.Type("[: 0]", "2");
             app.Type("[: 0]", "x");
             Assert.DoesNotContain("[: x]", app.Phone.Screen);
+            app.See("[: 2]");
+            app.Phone.Run(() => app.Phone.Elements.First(e => e.Text == "[: 2]").Element.SetValue(VisualElement.IsFocusedPropertyKey, true));
             app.Tap("<[icon F133]>");
             app.Tap("<Sign>");
             Sign(app, "Maria Holm", 60);

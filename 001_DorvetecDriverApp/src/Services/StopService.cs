@@ -208,11 +208,11 @@ namespace Dorvetec.Driver.App.Services
                 // caller.
                 if (ex is ApiException { StatusCode: HttpStatusCode.NotFound })
                 {
-                    _logger.Error(ex, "Failed to update stop");
+                    _logger.Warn(ex, "Stop to update not found");
                 }
                 else
                 {
-                    _logger.Warn(ex, "Stop to update not found");
+                    _logger.Error(ex, "Failed to update stop");
                     throw;
                 }
             }

@@ -70,13 +70,23 @@ namespace Dorvetec.Driver.App.Views.Delivery
             ViewModel.UpdateOutgoing(((Entry) sender).ClassId, value);
         }
 
-        private void Entry_OnFocused(object sender, EventArgs e)
+        private void Entry_OnIncomingFocused(object sender, EventArgs e)
+        {
+            Entry_OnFocused(sender, ViewModel.UpdateIncoming);
+        }
+
+        private void Entry_OnOutgoingFocused(object sender, EventArgs e)
+        {
+            Entry_OnFocused(sender, ViewModel.UpdateOutgoing);
+        }
+
+        private static void Entry_OnFocused(object sender, Action<string, int> update)
         {
             if (!int.TryParse(((Entry) sender).Text, out var value)) return;
             // Clearing a zero on focus lets the driver type a count without deleting the 0 first.
             // The completion handler puts "0" back if the entry is left empty.
             if (value == 0) ((Entry) sender).Text = string.Empty;
-            ViewModel.UpdateOutgoing(((Entry) sender).ClassId, value);
+            update(((Entry) sender).ClassId, value);
         }
 
         private static bool TryGetTrackedItemValue(object sender, out int value)

@@ -56,8 +56,8 @@ namespace Dorvetec.Driver.App.Views.Route
 
         /// <summary>
         /// async void is required by the override signature, so an exception thrown by
-        /// GetRouteAsync is not observed by the caller; polling and the property refresh run only
-        /// after the route fetch completes.
+        /// GetRouteAsync is not observed by the caller. Polling starts before the fetch, which may
+        /// open another page; that page's Disappearing then stops it.
         /// </summary>
         protected override async void OnAppearing()
         {
@@ -66,8 +66,8 @@ namespace Dorvetec.Driver.App.Views.Route
             // Subscribed on every appearance and removed in OnDisappearing, so repeated show/hide
             // cycles keep exactly one handler attached.
             ViewModel.RouteLoaded += OnRouteLoaded;
-            await ViewModel.GetRouteAsync();
             ViewModel.StartPollingForRouteChanges();
+            await ViewModel.GetRouteAsync();
             ViewModel.RaiseAllPropertiesChanged();
         }
 
