@@ -74,12 +74,18 @@ namespace Dorvetec.Driver.App.Tests
         public void LogOutAsksFirstAndReturnsToTheLoginPage()
         {
             using var app = new AppRun();
+            var stop = app.Server.Drivers[0].Route.Stops[0];
+            stop.Status = "inprogress";
             app.LogIn();
+            app.See("| inprogress");
 
             app.Tap("image logo.png");
             app.Pick("Log out");
+            Assert.Equal("A stop is still in progress. Do you still want to log out?", UserDialogs.Pending.Message);
             app.Pick("No");
-            app.See("[RouteView]");
+            stop.Status = "pending";
+            Assert.True(app.Phone.Refresh());
+            app.See("08:25 | pending");
 
             app.Tap("image logo.png");
             app.Pick("Log out");
