@@ -76,6 +76,19 @@ namespace Dorvetec.Driver.App.Tests
         }
 
         /// <summary>
+        /// A service of the running app.
+        /// </summary>
+        public static T Get<T>() => (T)Startup.ServiceProvider.GetService(typeof(T));
+
+        /// <summary>
+        /// Waits until the toast has been shown.
+        /// </summary>
+        public void Toast(string text, int ms = 10000)
+        {
+            Assert.True(Phone.WaitFor(() => UserDialogs.Toasts.Contains(text), ms), $"No toast '{text}':\n{Phone.Screen}");
+        }
+
+        /// <summary>
         /// Waits for a dialog offering the choice, then answers it (with text for a prompt).
         /// </summary>
         public void Pick(string choice, string text = null)

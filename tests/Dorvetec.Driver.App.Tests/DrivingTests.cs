@@ -24,9 +24,6 @@ namespace Dorvetec.Driver.App.Tests
 
         private static void Bo(AppRun app, string page = "[DrivingList]") => app.LogIn("bo@example.com", "bo123", page: page);
 
-        private static void Toast(AppRun app, string text) =>
-            Assert.True(app.Phone.WaitFor(() => UserDialogs.Toasts.Contains(text), 10000), $"No toast '{text}'");
-
         private static void Choose(AppRun app, string row)
         {
             app.Tap(row);
@@ -133,14 +130,14 @@ namespace Dorvetec.Driver.App.Tests
             Bo(app);
 
             app.Tap("Karin Sjö");
-            Toast(app, "This stop is already completed");
+            app.Toast("This stop is already completed");
             app.Tap("#4 |");
-            Toast(app, "Finish all pickups before the drop-off");
+            app.Toast("Finish all pickups before the drop-off");
             Assert.Null(UserDialogs.Pending);
 
             route.Stops.RemoveAt(2);
             Choose(app, "Olof Berg");
-            Toast(app, "This stop cannot be started now");
+            app.Toast("This stop cannot be started now");
             app.See("group: Remaining (2)");
 
             route.Stops[0].Status = "loaded";

@@ -14,6 +14,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
 using ZXing.Net.Mobile.Forms;
+using static Dorvetec.Driver.App.Tests.AppRun;
 
 namespace Dorvetec.Driver.App.Tests
 {
@@ -47,10 +48,6 @@ namespace Dorvetec.Driver.App.Tests
     {
         private const string Next = "<[icon F056]>", Previous = "<[icon F04F]>", Undo = "<[icon F54C]>", Wedge = "[icon F072]";
 
-        private static T Get<T>() => (T)Startup.ServiceProvider.GetService(typeof(T));
-
-        private static void Toast(AppRun app, string text) =>
-            Assert.True(app.Phone.WaitFor(() => UserDialogs.Toasts.Contains(text), 20000), $"No toast '{text}'");
 
         /// <summary>
         /// Waits until the server holds exactly these loaded codes for the stop.
@@ -145,7 +142,7 @@ namespace Dorvetec.Driver.App.Tests
             app.Server.Drivers[0].Route.Status = "started";
 
             app.Tap("<Load route>");
-            Toast(app, "Could not load the route");
+            app.Toast("Could not load the route", 20000);
             app.See("Load route R101");
         }
 
@@ -174,7 +171,7 @@ namespace Dorvetec.Driver.App.Tests
             app.Tap(Previous);
             app.See("JOHAN LUND");
             app.Phone.Scan("P-1003");
-            Toast(app, "This parcel is already scanned");
+            app.Toast("This parcel is already scanned", 20000);
             app.Tap(Next);
             app.See("MARIA HOLM");
             app.Phone.Scan("P-1001");
@@ -237,10 +234,10 @@ namespace Dorvetec.Driver.App.Tests
             using var app = new AppRun();
             LoadRoute(app, true, false, "[LoadScanAllDeliveriesWithKeyboardWedgeView]");
             app.Type(Wedge, "X-9");
-            Toast(app, "This parcel is not planned on the route");
+            app.Toast("This parcel is not planned on the route", 20000);
             app.Type(Wedge, "P-1002");
             app.Phone.Scan("P-1002");
-            Toast(app, "This parcel is already scanned");
+            app.Toast("This parcel is already scanned", 20000);
             app.Phone.Scan("P-1003");
             app.Phone.Scan("P-1001");
 

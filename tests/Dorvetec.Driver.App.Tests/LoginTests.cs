@@ -6,13 +6,12 @@ using Dorvetec.Driver.App.ViewModels.Route;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
+using static Dorvetec.Driver.App.Tests.AppRun;
 
 namespace Dorvetec.Driver.App.Tests
 {
     public class LoginTests
     {
-        private static T Get<T>() => (T)Startup.ServiceProvider.GetService(typeof(T));
-
         [Fact]
         public void FirstStartShowsTheLoginPage()
         {
@@ -56,7 +55,7 @@ namespace Dorvetec.Driver.App.Tests
             app.Type("Email", "anna");
             app.Type("Password", "anna123");
             app.Tap("<Log in>");
-            Assert.True(app.Phone.WaitFor(() => UserDialogs.Toasts.Contains("The user name must be an email address"), 5000));
+            app.Toast("The user name must be an email address", 5000);
 
             app.Type("Email", "anna@example.com");
             app.Type("Password", "wrong");

@@ -9,6 +9,7 @@ using Dorvetec.Driver.Backend;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
+using static Dorvetec.Driver.App.Tests.AppRun;
 
 namespace Dorvetec.Driver.App.Tests
 {
@@ -50,12 +51,7 @@ namespace Dorvetec.Driver.App.Tests
             return app;
         }
 
-        private static T Get<T>() => (T)Startup.ServiceProvider.GetService(typeof(T));
-
         private static Stop StopOf(BackendState server, string id) => server.Drivers.Where(d => d.Route != null).SelectMany(d => d.Route.Stops).Single(s => s.Id == id);
-
-        private static void Toast(AppRun app, string text) =>
-            Assert.True(app.Phone.WaitFor(() => UserDialogs.Toasts.Contains(text), 10000), $"No toast '{text}':\n{app.Phone.Screen}");
 
         private static void Sign(AppRun app, string name, int points)
         {
@@ -156,18 +152,18 @@ namespace Dorvetec.Driver.App.Tests
             app.Pick("No");
             Save(app, "Delivered", "No");
             Save(app, "Delivered", "Yes");
-            Toast(app, "Add a signature, a photo or a comment");
+            app.Toast("Add a signature, a photo or a comment");
             app.Tap("<Sign>");
             Sign(app, "Maria Holm", 60);
             Save(app, "Delivered", "Yes");
-            Toast(app, "A photo is required for this stop");
+            app.Toast("A photo is required for this stop");
             app.Tap("<Add photo>");
             app.See("image http://");
             Save(app, "Delivered", "Yes", "No");
             Save(app, "Delivered", "Yes", "Yes", "No");
             Save(app, "Delivered", "Yes", "Yes", "Yes", "No");
             Save(app, "Delivered", "Yes", "Yes", "Yes", "Yes");
-            Toast(app, "Register the tracked items first");
+            app.Toast("Register the tracked items first");
             app.Tap("<Tracked items>");
             app.Tap("<[icon F133]>");
             var position = DeviceHost.Position;
@@ -276,9 +272,9 @@ namespace Dorvetec.Driver.App.Tests
             using var app = AtStop("s11", 59.2686, 18.1335);
             app.Tap("<Sign>");
             app.Tap("<Save>");
-            Toast(app, "Enter the name of the person signing");
+            app.Toast("Enter the name of the person signing");
             Sign(app, "Lars Ek", 49);
-            Toast(app, "The signature is too short");
+            app.Toast("The signature is too short");
             Sign(app, "Lars Ek", 50);
             Save(app, "Collected", "Yes");
             app.See("Maria Holm");

@@ -10,13 +10,13 @@ using Dorvetec.Driver.App.Services.Tracking;
 using Microsoft.AppCenter.Crashes;
 using Xamarin.Essentials;
 using Xunit;
+using static Dorvetec.Driver.App.Tests.AppRun;
 
 namespace Dorvetec.Driver.App.Tests
 {
     /// <summary>Route completed, the debug page and background tracking.</summary>
     public class TrackingTests
     {
-        private static T Get<T>() => (T)Startup.ServiceProvider.GetService(typeof(T));
 
         /// <summary>The last push is timed secondsAgo back, then the position goes to the tracker; gives the server's count.</summary>
         private static int Track(AppRun app, double latitude, int secondsAgo, double longitude = 18)
@@ -73,7 +73,7 @@ namespace Dorvetec.Driver.App.Tests
             Assert.Equal("app.log.gz", reports[0].Attachments.Single().FileName);
 
             app.Type("picker", "BuiltIn");
-            Assert.True(app.Phone.WaitFor(() => UserDialogs.Toasts.Contains("This device has no built-in scanner. The camera is used instead."), 5000));
+            app.Toast("This device has no built-in scanner. The camera is used instead.", 5000);
             Assert.Equal("Camera", Preferences.Get("scanMode", ""));
             app.Type("picker", "ExternalUnit");
             Assert.Equal("ExternalUnit", Preferences.Get("scanMode", ""));
