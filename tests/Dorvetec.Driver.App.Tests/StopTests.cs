@@ -95,8 +95,8 @@ namespace Dorvetec.Driver.App.Tests
             app.Tap("<Sign>");
             Sign(app, "Maria Holm", 60);
             Save(app, "Delivered", "Yes");
-            app.See("Lars Ek");
             app.See("animation 433-checked-done.json");
+            app.See("Lars Ek");
 
             var update = app.Server.Updates.Single();
             var proof = StopOf(app.Server, "s12").PickupDelivery.ProofOfDelivery;
@@ -134,6 +134,7 @@ namespace Dorvetec.Driver.App.Tests
             Save(app, "Not Collected", "Weather");
             app.See("animation 3932-error-cross.json");
             app.See("Maria Holm");
+            Assert.DoesNotContain("animation 3932-error-cross.json", app.Phone.Screen);
             app.Pick("No");
             Save(app, "Not Delivered", "No");
 

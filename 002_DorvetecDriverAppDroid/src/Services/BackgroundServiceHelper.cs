@@ -16,9 +16,9 @@ namespace Dorvetec.Driver.App.Droid.Services
     /// </summary>
     public class BackgroundServiceHelper : IBackgroundServiceHelper
     {
-        static readonly TimeSpan Interval = TimeSpan.FromSeconds(5);
-        readonly ILogger _logger = LogManager.GetLogger(nameof(BackgroundServiceHelper));
-        Timer _timer;
+        private static readonly TimeSpan Interval = TimeSpan.FromSeconds(5);
+        private readonly ILogger _logger = LogManager.GetLogger(nameof(BackgroundServiceHelper));
+        private Timer _timer;
 
         public void Start()
         {
@@ -37,7 +37,7 @@ namespace Dorvetec.Driver.App.Droid.Services
             }
         }
 
-        async void TrackAsync()
+        private async void TrackAsync()
         {
             if (_timer == null)
             {

@@ -54,6 +54,7 @@ namespace Dorvetec.Driver.App.Views.Delivery
             ViewModel.CompletionSucceeded += OnCompletionSucceeded;
             ViewModel.CompletionFailed += OnCompletionFailed;
             ViewModel.PhotoViewModel.PhotoUrlsUpdated += OnPhotoUrlsUpdated;
+            ViewModel.PropertyChanged += OnViewModelPropertyChanged;
 
             // The first appearance does the full load; later visits only refresh properties and
             // messages, so returning to the page does not reload the stop.
@@ -82,6 +83,7 @@ namespace Dorvetec.Driver.App.Views.Delivery
             ViewModel.CompletionSucceeded -= OnCompletionSucceeded;
             ViewModel.CompletionFailed -= OnCompletionFailed;
             ViewModel.PhotoViewModel.PhotoUrlsUpdated -= OnPhotoUrlsUpdated;
+            ViewModel.PropertyChanged -= OnViewModelPropertyChanged;
         }
 
         private void OnMessagesUpdated(object sender, EventArgs e)
@@ -104,6 +106,20 @@ namespace Dorvetec.Driver.App.Views.Delivery
         private void OnPhotoUrlsUpdated(object sender, EventArgs eventArgs)
         {
             MainThread.BeginInvokeOnMainThread(async () => { await DeliveryScrollView.ScrollToAsync(PhotoBox, ScrollToPosition.MakeVisible, animated: true); });
+        }
+
+        private void OnViewModelPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            // In guided driving the next stop is loaded into this same page, so the saved stop's
+            // overlay is hidden again.
+            if (e.PropertyName == nameof(StopViewModel.Stop))
+            {
+                MainThread.BeginInvokeOnMainThread(() =>
+                {
+                    successOverlay.IsVisible = failedOverlay.IsVisible = false;
+                    successOverlay.Opacity = failedOverlay.Opacity = 0;
+                });
+            }
         }
 
         private void ShowOverlay(ContentView overlay)
