@@ -41,7 +41,7 @@ namespace Dorvetec.Driver.Launcher
         Looper looper;
         MainActivity activity;
         TextWriter oldOut, oldError;
-        int toastsSeen, soundsSeen, actionsSeen, crashesSeen;
+        int toastsSeen, soundsSeen, actionsSeen, crashesSeen, errorsSeen, eventsSeen;
 
         /// <summary>Exceptions that escaped to the UI loop (a crash on a phone).</summary>
         public List<Exception> Crashes { get; } = new List<Exception>();
@@ -237,19 +237,17 @@ namespace Dorvetec.Driver.Launcher
         /// <summary>The hardware back button.</summary>
         public void Back() => Run(activity.OnBackPressed);
 
-        /// <summary>Toasts, sounds, device actions and crashes since the last call, one line each.</summary>
+        /// <summary>Toasts, sounds, device actions, crashes and AppCenter's errors and events since the last call, one line each.</summary>
         public List<string> TakeNews()
         {
             var news = new List<string>();
             Take(UserDialogs.Toasts, ref toastsSeen, "toast: ", news);
             Take(CrossSimpleAudioPlayer.Played, ref soundsSeen, "sound: ", news);
             Take(DeviceHost.Log, ref actionsSeen, "device: ", news);
-            List<string> crashes;
-            lock (Crashes)
-            {
-                crashes = Crashes.ConvertAll(e => e.ToString());
-            }
-            Take(crashes, ref crashesSeen, "crash: ", news);
+            Take(Crashes, ref crashesSeen, "crash: ", news);
+            Take(Microsoft.AppCenter.Crashes.Crashes.Errors, ref errorsSeen, "appcenter: error ", news,
+                r => $"{r.Exception.GetType().Name}: {r.Exception.Message} ({r.Attachments?.Length ?? 0} attachments)");
+            Take(Microsoft.AppCenter.Analytics.Analytics.Events, ref eventsSeen, "appcenter: event ", news, e => e.Name);
             return news;
         }
 
@@ -278,11 +276,11 @@ namespace Dorvetec.Driver.Launcher
             looper = null;
         }
 
-        static void Take(List<string> list, ref int seen, string prefix, List<string> news)
+        static void Take<T>(List<T> list, ref int seen, string prefix, List<string> news, Func<T, string> text = null)
         {
             lock (list)
             {
-                news.AddRange(list.Skip(seen).Select(s => prefix + s));
+                news.AddRange(list.Skip(seen).Select(s => prefix + (text?.Invoke(s) ?? s.ToString())));
                 seen = list.Count;
             }
         }

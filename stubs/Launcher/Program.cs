@@ -16,6 +16,12 @@ namespace Dorvetec.Driver.Launcher
         {
             var backend = args.Contains("--no-backend") ? null : BackendApp.Create(args);
             await (backend?.StartAsync() ?? Task.CompletedTask);
+            var device = Array.IndexOf(args, "--device");
+            if (device >= 0 && device + 2 < args.Length)
+            {
+                Environment.SetEnvironmentVariable("DEVICE_MANUFACTURER", args[device + 1]);
+                Environment.SetEnvironmentVariable("DEVICE_MODEL", args[device + 2]);
+            }
             var screen = Console.Out;
             var phone = new Phone();
             phone.Start();

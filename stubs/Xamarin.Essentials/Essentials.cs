@@ -178,9 +178,9 @@ namespace Xamarin.Essentials
     {
         public static DevicePlatform Platform => DevicePlatform.Android;
 
-        public static string Manufacturer => "Host";
+        public static string Manufacturer => Environment.GetEnvironmentVariable("DEVICE_MANUFACTURER") ?? "Host";
 
-        public static string Model => "Stand-in";
+        public static string Model => Environment.GetEnvironmentVariable("DEVICE_MODEL") ?? "Stand-in";
     }
 
     public static class AppInfo

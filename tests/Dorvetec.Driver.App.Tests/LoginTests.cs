@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Acr.UserDialogs;
 using Dorvetec.Driver.App.Services;
@@ -22,6 +23,26 @@ namespace Dorvetec.Driver.App.Tests
             app.See("[Password: ]");
             app.See("switch off");
             app.See("<Log in>");
+        }
+
+        [Fact]
+        public void AFirstStartOnAZebraTcDeviceChoosesBuiltInScanningWithoutAsking()
+        {
+            Environment.SetEnvironmentVariable("DEVICE_MANUFACTURER", "Zebra Technologies");
+            Environment.SetEnvironmentVariable("DEVICE_MODEL", "TC52");
+            try
+            {
+                using var app = new AppRun();
+
+                Assert.True(app.Phone.WaitFor(() => Preferences.Get("scanMode", "") == "BuiltIn", 10000));
+                app.See("[LoginView]");
+                Assert.Null(UserDialogs.Pending);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DEVICE_MANUFACTURER", null);
+                Environment.SetEnvironmentVariable("DEVICE_MODEL", null);
+            }
         }
 
         [Fact]
