@@ -32,8 +32,8 @@ namespace Dorvetec.Driver.App
 
 		protected override void OnStart()
 		{
-			// Startup.Init swallows its errors, so a null provider means startup failed and the
-			// app shows no page.
+			// Startup.Init passes its errors on, so a null provider means startup did not run and
+			// the app shows no page.
 			if (Startup.ServiceProvider == null)
 			{
 				return;

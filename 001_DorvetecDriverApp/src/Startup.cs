@@ -42,7 +42,8 @@ namespace Dorvetec.Driver.App
             }
             catch (Exception)
             {
-
+                // A start without services cannot go on, so the cause is passed on, not dropped.
+                throw;
             }
         }
 

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Acr.UserDialogs;
+using Xamarin.Forms;
 using Xunit;
 using ServerRoute = Dorvetec.Driver.Backend.Route;
 
@@ -120,6 +122,21 @@ namespace Dorvetec.Driver.App.Tests
             app.See("[StopView]");
             app.See("Regementsgatan 10");
             Assert.Equal("inprogress", route.Stops[2].Status);
+        }
+
+        [Fact]
+        public void TheTwoMinutePollShowsTheRouteOnceItIsFetched()
+        {
+            using var app = new AppRun();
+            var route = Route(app, "bo@example.com", "started");
+            var timers = new List<(TimeSpan Interval, Func<bool> Tick)>();
+            app.Phone.Run(() => Device.PlatformServices = TimerSpy.Wrap(Device.PlatformServices, timers));
+            Bo(app);
+            app.See("R202");
+
+            route.RouteNumber = "R203";
+            Assert.True(app.Phone.Run(timers.Last(t => t.Interval == TimeSpan.FromMinutes(2)).Tick));
+            app.See("R203");
         }
 
         [Fact]

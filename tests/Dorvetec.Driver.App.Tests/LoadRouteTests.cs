@@ -122,10 +122,13 @@ namespace Dorvetec.Driver.App.Tests
             app.LogIn();
             app.See("Load route R101");
             var tick = timers.Single(t => t.Interval == TimeSpan.FromMinutes(2)).Tick;
+            var offMainThread = false;
+            Get<StopService>().Stops.CollectionChanged += (s, e) => offMainThread |= Device.IsInvokeRequired;
 
             app.Server.Drivers[0].Route.RouteNumber = "R102";
             Assert.True(app.Phone.Run(tick));
             app.See("Load route R102");
+            Assert.False(offMainThread);
 
             app.Tap("image logo.png");
             app.Pick("Debug");
@@ -164,6 +167,14 @@ namespace Dorvetec.Driver.App.Tests
             app.Tap(Undo);
             app.See("0 / 1");
             app.Phone.Scan("P-1003");
+            var stops = app.Server.Drivers[0].Route.Stops;
+            var s13 = stops.Find(s => s.Id == "s13");
+            var index = stops.IndexOf(s13);
+            stops.Remove(s13);
+            app.Tap(Next);
+            app.Toast("Could not save the stop. Try again.");
+            app.See("JOHAN LUND");
+            stops.Insert(index, s13);
             app.Tap(Next);
             app.See("MARIA HOLM");
             Saved(app, "s13", "P-1003");
@@ -176,10 +187,32 @@ namespace Dorvetec.Driver.App.Tests
             app.See("MARIA HOLM");
             app.Phone.Scan("P-1001");
             app.See("1 / 2");
+            app.Tap(Previous);
+            app.See("JOHAN LUND");
+            app.Tap(Next);
+            app.See("MARIA HOLM");
             app.Tap(Next);
             app.See("<Back to loading>");
             Saved(app, "s12", "P-1001");
             Saved(app, "s13", "P-1003");
+        }
+
+        [Fact]
+        public void AStopWithoutScanDataIsSavedWithItsParcel()
+        {
+            using var app = new AppRun();
+            app.LogIn();
+            app.See("Load route R101");
+            app.Phone.Run(() => Get<StopService>().Stops.First(s => s.Id == "s13").PickupDelivery.ScanData = null);
+            app.Tap("<Load route>");
+            app.See("JOHAN LUND");
+            app.Phone.Scan("P-9");
+            app.Tap("<[icon F415]>");
+            app.Pick("Yes");
+            app.See("Scanned for delivery:1");
+            app.Tap(Next);
+            app.See("MARIA HOLM");
+            Saved(app, "s13", "P-9");
         }
 
         [Fact]
@@ -239,6 +272,15 @@ namespace Dorvetec.Driver.App.Tests
             app.Phone.Scan("P-1002");
             app.Toast("This parcel is already scanned", 20000);
             app.Phone.Scan("P-1003");
+            Saved(app, "s13", "P-1003");
+            var stops = app.Server.Drivers[0].Route.Stops;
+            var s12 = stops.Find(s => s.Id == "s12");
+            var index = stops.IndexOf(s12);
+            stops.Remove(s12);
+            app.Phone.Scan("P-1001");
+            app.Toast("Could not save the stop. Try again.");
+            stops.Insert(index, s12);
+            app.Tap(Undo);
             app.Phone.Scan("P-1001");
 
             app.See("<Back to loading> (disabled)");

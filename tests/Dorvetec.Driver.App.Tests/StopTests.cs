@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Acr.UserDialogs;
+using Dorvetec.Driver.App.Components;
 using Dorvetec.Driver.App.Services;
 using Dorvetec.Driver.App.Services.Settings;
+using Dorvetec.Driver.App.ViewModels.Delivery;
 using Dorvetec.Driver.Backend;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -85,6 +88,9 @@ namespace Dorvetec.Driver.App.Tests
             app.Phone.Scan("P-1001");
             app.Phone.Scan("P-1002");
             app.See("[icon F5E0] | P-1002");
+            app.Tap("<Scan>");
+            app.See("2 / 2");
+            app.Tap("<[icon F133]>");
             app.Tap("<Tracked items>");
             app.Type("[: 0]", "2");
             app.Type("[: 0]", "x");
@@ -120,6 +126,22 @@ namespace Dorvetec.Driver.App.Tests
             app.Type("[: ]", "left at door");
             Save(app, "Delivered with remark", "Yes", "Cancel");
             Save(app, "Delivered with remark", "Yes", "Other");
+            app.Pick("OK", "box torn");
+            app.See("[DrivingList]");
+
+            var update = app.Server.Updates.Single();
+            Assert.Equal(("issue", "Other", "box torn, left at door"), (update.Status, update.SubStatus, update.DriverComment));
+        }
+
+        [Fact]
+        public void TheOnlySubStatusOfAStatusAsksForItsRequiredComment()
+        {
+            using var app = AtStop("s23", 55.5980, 12.9890, "bo", prepare: s => s.StatusOptions[0]["DeliveryStatuses"][1]["SubStatuses"].AsArray().RemoveAt(0));
+            app.Tap("Olof Berg");
+            app.Pick("Yes");
+            app.Type("[: ]", "left at door");
+            Assert.True(app.Phone.WaitFor(() => Get<SettingsHelper>().StatusOptions(Get<StopService>().CurrentStop).Exists(o => o.SubStatuses?.Count == 1), 10000));
+            Save(app, "Delivered with remark", "Yes");
             app.Pick("OK", "box torn");
             app.See("[DrivingList]");
 
@@ -215,6 +237,14 @@ namespace Dorvetec.Driver.App.Tests
             app.See("0 / 2");
             app.Tap("row: X-2");
             app.Pick("Yes");
+            var stops = app.Server.Drivers[0].Route.Stops;
+            var s12 = StopOf(app.Server, "s12");
+            var index = stops.IndexOf(s12);
+            stops.Remove(s12);
+            app.Tap("<[icon F133]>");
+            app.Pick("OK", "customer keeps them");
+            app.Toast("Could not save the stop. Try again.");
+            stops.Insert(index, s12);
             app.Tap("<[icon F133]>");
             app.Pick("OK", "customer keeps them");
             app.See("<Select status>");
@@ -236,9 +266,12 @@ namespace Dorvetec.Driver.App.Tests
             app.See("row: P-1002");
             app.Type("[icon F072]", "P-1001");
             app.See("1 / 2");
+            var focusRequests = 0;
+            ((Entry)app.Phone.Elements.First(e => e.Element is HideSoftKeyboardEntry).Element).FocusChangeRequested += (s, e) => focusRequests++;
             app.Phone.Back();
             app.Tap("<Scan>");
             app.See("1 / 2");
+            Assert.True(focusRequests > 0);
             Assert.Equal(new[] { "row: P-1002" }, app.Phone.Elements.Select(e => e.Text).Where(t => t.StartsWith("row: P-")));
             app.Phone.Back();
             app.Tap("<Scan pickups>");
@@ -316,12 +349,25 @@ namespace Dorvetec.Driver.App.Tests
                 return app.Phone.Elements.SkipWhile(e => e.Text != "<Messages>").ElementAtOrDefault(1)?.Text;
             }
             Assert.True(app.Phone.WaitFor(() => Unread() == "2", 10000));
+            var timers = new List<(TimeSpan Interval, Func<bool> Tick)>();
+            app.Phone.Run(() => Device.PlatformServices = TimerSpy.Wrap(Device.PlatformServices, timers));
+            var offMainThread = false;
+            Get<StopMessagesViewModel>().ChatMessages.CollectionChanged += (s, e) => offMainThread |= Device.IsInvokeRequired;
             app.Tap("<Messages>");
             app.See("The customer asks for delivery after 10:00. | Kundtjänst Customer service");
             var messages = StopOf(app.Server, "s12").PickupDelivery.Messages;
             messages.Add(new StopMessage { Id = "m4", CreatedAt = DateTimeOffset.Now, Sender = "Maria Holm", Message = "I am home now." });
             app.Phone.Refresh();
             app.See("I am home now. | Kund Maria Holm");
+
+            // A page over the messages and back: the 20 s poll goes on.
+            app.Phone.Run(() => Application.Current.MainPage.Navigation.PushAsync(new ContentPage()));
+            app.See("[ContentPage]");
+            app.Phone.Run(() => Application.Current.MainPage.Navigation.PopAsync());
+            messages.Add(new StopMessage { Id = "m5", CreatedAt = DateTimeOffset.Now, Sender = "Maria Holm", Message = "Ring twice." });
+            Assert.True(app.Phone.Run(timers.Last(t => t.Interval == TimeSpan.FromSeconds(20)).Tick));
+            app.See("Ring twice. | Kund Maria Holm");
+            Assert.False(offMainThread);
             app.Tap("<[icon F513]>");
 
             Assert.True(app.Phone.WaitFor(() => Unread() == "0", 10000));

@@ -1,5 +1,9 @@
+using System.Net;
+using Dorvetec.Driver.App.Interfaces;
+using Refit;
 using Xamarin.Essentials;
 using Xunit;
+using static Dorvetec.Driver.App.Tests.AppRun;
 
 namespace Dorvetec.Driver.App.Tests
 {
@@ -31,6 +35,8 @@ namespace Dorvetec.Driver.App.Tests
             Assert.True(app.Phone.Refresh());
 
             app.See("[LoginView]");
+            var refused = Assert.ThrowsAsync<ApiException>(() => Get<IRouteApi>().GetMyRouteAsync()).Result;
+            Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
         }
     }
 }

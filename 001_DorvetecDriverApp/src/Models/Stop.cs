@@ -53,10 +53,9 @@ namespace Dorvetec.Driver.App.Models
         public string DeliveryWindow => $"{TimeWindowStartLocal:HH:mm} - {TimeWindowEndLocal:HH:mm}";
 
         /// <summary>
-        /// Despite the name, holds only the date part, formatted by the current culture; null when
-        /// not completed.
+        /// The local time of completion; null when not completed.
         /// </summary>
-        public string DeliveredAtTime => CompletedAtLocal?.ToShortDateString();
+        public string DeliveredAtTime => CompletedAtLocal?.ToString("HH:mm");
         public string EtaHour => EstimatedTimeAdjustedLocal?.ToString("HH:mm") ?? string.Empty;
 
         public string OriginalEtaHour => EstimatedTimeLocal?.ToString("HH:mm") ?? string.Empty;

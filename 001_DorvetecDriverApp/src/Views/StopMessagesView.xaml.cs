@@ -14,6 +14,7 @@ namespace Dorvetec.Driver.App.Views
     {
         private readonly ILogger _logger;
         private StopMessagesViewModel _viewModel;
+        private readonly Stop _stop;
 
         /// <summary>
         /// Preloaded messages are bound before the page subscribes to updates, so the first scroll
@@ -22,6 +23,7 @@ namespace Dorvetec.Driver.App.Views
         public StopMessagesView(Stop stop, System.Collections.Generic.IEnumerable<StopMessage> preloadedMessages)
         {
             _logger = LogManager.GetLogger(GetType().Name);
+            _stop = stop;
             InitializeComponent();
             // ViewModel must be set here, because the lines after it dereference it.
             this.SetViewModel<StopMessagesViewModel>(vm => ViewModel = vm);
@@ -38,6 +40,11 @@ namespace Dorvetec.Driver.App.Views
             _logger.Trace("{view} Appeared", nameof(StopMessagesView));
 
             base.OnAppearing();
+
+            // What OnDisappearing stopped starts again when the page is shown again.
+            ViewModel.ChatMessagesUpdated -= OnChatMessagesUpdated;
+            ViewModel.ChatMessagesUpdated += OnChatMessagesUpdated;
+            ViewModel.Bind(null, _stop);
         }
 
         public StopMessagesViewModel ViewModel

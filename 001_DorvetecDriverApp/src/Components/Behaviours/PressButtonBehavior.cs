@@ -64,16 +64,17 @@ namespace Dorvetec.Driver.App.Components.Behaviours
         }
 
         /// <summary>
-        /// Whichever of release or timer expiry runs first disposes the timer under the lock; the
-        /// later call finds it null and returns, so each press raises at most one event.
+        /// Whichever of release or timer expiry runs first disposes the timer under the lock and
+        /// returns true; the later call finds it null and returns false, so each press raises
+        /// exactly one event.
         /// </summary>
-        void CancelTimer(bool ranToCompletion)
+        bool CancelTimer(bool ranToCompletion)
         {
             lock (_syncObject)
             {
                 if (_timer == null)
                 {
-                    return;
+                    return false;
                 }
 
                 // A cancel that comes from release rather than expiry means the threshold was not
@@ -89,6 +90,7 @@ namespace Dorvetec.Driver.App.Components.Behaviours
                 _timer.Change(Timeout.Infinite, Timeout.Infinite);
                 _timer.Dispose();
                 _timer = null;
+                return true;
             }
         }
 
@@ -115,11 +117,9 @@ namespace Dorvetec.Driver.App.Components.Behaviours
         /// </summary>
         void Timer_Elapsed(object state)
         {
-            CancelTimer(true);
-
-            // The release may land between expiry and this check; that release has then already
-            // raised ShortPressed.
-            if (_isReleased)
+            // A release that came first has already raised ShortPressed; one that lands after
+            // expiry finds no timer, so the press counts as long.
+            if (!CancelTimer(true))
             {
                 return;
             }

@@ -20,7 +20,7 @@ namespace Dorvetec.Driver.App.Services.Http
 
         /// <summary>
         /// Adds the stored access token to every request. With no token, the user is logged out,
-        /// the app shows the login page, and null is returned instead of a response.
+        /// the app shows the login page, and a 401 response is returned without sending.
         /// </summary>
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
@@ -33,7 +33,7 @@ namespace Dorvetec.Driver.App.Services.Http
                 // thread.
                 MainThread.BeginInvokeOnMainThread(() => Application.Current.MainPage = new LoginView());
 
-                return null;
+                return new HttpResponseMessage(HttpStatusCode.Unauthorized) { RequestMessage = request };
             }
 
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.AccessToken);
@@ -50,7 +50,7 @@ namespace Dorvetec.Driver.App.Services.Http
                     _userStore.Logout();
                     MainThread.BeginInvokeOnMainThread(() => Application.Current.MainPage = new LoginView());
 
-                    return null;
+                    return result;
                 }
 
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.AccessToken);

@@ -56,9 +56,6 @@ namespace Dorvetec.Driver.App.Services.Tracking
         public async Task<double> CurrentDistanceFromAsync(Location location)
         {
             var currentLocation = await GetCurrentLocationAsync(GeolocationAccuracy.High);
-            // This call also overwrites the last tracked location that TrackLocationAsync compares
-            // against.
-            LastTrackedLocation = currentLocation;
 
             if (currentLocation != null)
             {

@@ -9,11 +9,6 @@ namespace Dorvetec.Driver.App.Services.UI
     /// </summary>
     public static class AnimationService
     {
-        /// <summary>
-        /// One stopwatch is shared by every blink, so blinks that overlap share the same elapsed
-        /// time.
-        /// </summary>
-        private static readonly Stopwatch _stopwatch = new Stopwatch();
         public static void Blink(this VisualElement element, int duration)
         {
             var animation = new Animation();
@@ -27,20 +22,19 @@ namespace Dorvetec.Driver.App.Services.UI
                 element.Opacity = d;
             }, 0, 1, Easing.Linear));
 
-            _stopwatch.Start();
+            // Each blink has its own stopwatch, so blinks that overlap each end on time.
+            var stopwatch = Stopwatch.StartNew();
             // Each cycle takes 300 ms at a 16 ms frame rate; Repeat decides whether another cycle
             // follows.
-            animation.Commit(element, "BlinkingVisualElement", 16, 300, null, null, () => Repeat(duration));
+            animation.Commit(element, "BlinkingVisualElement", 16, 300, null, null, () => Repeat(stopwatch, duration));
         }
 
-        private static bool Repeat(int duration)
+        private static bool Repeat(Stopwatch stopwatch, int duration)
         {
-            if (_stopwatch.ElapsedMilliseconds < duration)
+            if (stopwatch.ElapsedMilliseconds < duration)
                 return true;
 
-            // Reset leaves the stopwatch at zero, ready for the next Blink.
-            _stopwatch.Stop();
-            _stopwatch.Reset();
+            stopwatch.Stop();
             return false;
         }
 

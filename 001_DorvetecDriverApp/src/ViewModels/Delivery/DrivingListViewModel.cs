@@ -153,20 +153,28 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
                 {
                     _logger.Info("polling for route changes");
                     IsGettingRoute = true;
-                    // The fetch is started and not awaited, so the lines after it run right away
-                    // and can refresh the bindings before the new route has arrived.
-                    Task.Factory.StartNew(async () =>
+                    // The fetch runs on the main thread, and the bindings are refreshed once the new
+                    // route has arrived.
+                    Device.BeginInvokeOnMainThread(async () =>
                     {
-                        await _stopService.FetchRouteAsync();
-                        // Any status other than STARTED sends the driver back to the route screen.
-                        if (Route.Status != RouteStatusEnum.STARTED)
+                        try
                         {
-                            SetMainPage(new RouteView());
+                            await _stopService.FetchRouteAsync();
+                            // No route, or any status other than STARTED, sends the driver back to
+                            // the route screen.
+                            if (Route?.Status != RouteStatusEnum.STARTED)
+                            {
+                                SetMainPage(new RouteView());
+                            }
                         }
+                        catch (Exception ex)
+                        {
+                            _logger.Warn(ex, "failed polling for route changes");
+                            Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
+                        }
+                        IsGettingRoute = false;
+                        RaiseAllPropertiesChanged();
                     });
-                    IsGettingRoute = false;
-                    RaiseAllPropertiesChanged();
-
                 }
 
                 return PollingForRoute;

@@ -313,23 +313,26 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             if (ScannedParcelsForDelivery == 0
                 && !await _dialogService.ConfirmAsync(AppTranslations.common_Confirm, AppTranslations.LoadScanView_ParcelsMissingError))
             {
-                _logger.Info("Scanned codes for CurrentDelivery {id} is {scannedCount}, returning.", CurrentStop.Id, ScannedParcelsForDelivery);
+                _logger.Info("Scanned codes for CurrentDelivery {id} is {scannedCount}, returning.", CurrentStop?.Id, ScannedParcelsForDelivery);
                 return;
             }
 
-            // Saving happens only when a scan or delete occurred since the last save. Moving
-            // through untouched stops sends nothing to the server.
-            if (_didRemove || _didScan)
+            // Saving happens when a scan or delete occurred since the last save, or when the stop's
+            // scans differ from its Loaded list (changes made before going back to an earlier
+            // stop). Moving through untouched stops sends nothing to the server.
+            if (_didRemove || _didScan
+                || (CurrentStop != null && !new HashSet<string>(CurrentDeliveryScannedCodes.Select(x => x.ParcelId)).SetEquals(CurrentStop.PickupDelivery.ScanData?.Loaded ?? new List<string>())))
             {
                 if (ScannedParcelsForDelivery == 0
                     && !await _dialogService.ConfirmAsync(AppTranslations.common_Confirm, AppTranslations.LoadScanView_NoParcelsScannedError))
                 {
-                    _logger.Info("Scanned codes for CurrentDelivery {id} is {scannedCount}, returning.", CurrentStop.Id, ScannedParcelsForDelivery);
+                    _logger.Info("Scanned codes for CurrentDelivery {id} is {scannedCount}, returning.", CurrentStop?.Id, ScannedParcelsForDelivery);
                     return;
                 }
                 _didScan = false;
                 _didRemove = false;
 
+                CurrentStop.PickupDelivery.ScanData ??= new DeliveryScanData();
                 if (CurrentStop.PickupDelivery.ScanData.Loaded == null)
                     CurrentStop.PickupDelivery.ScanData.Loaded = new List<string>();
 
@@ -348,6 +351,12 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
                 {
                     _logger.Warn(ex, "Failed posting scandata for delivery");
                     Crashes.TrackError(ex);
+                    // The driver is told and stays on this stop, which is saved again on the next try.
+                    _didScan = true;
+                    _isSaving = false;
+                    _dialogService.HideLoading();
+                    _dialogService.ShowToast(AppTranslations.Delivery_UpdateError);
+                    return;
                 }
                 _isSaving = false;
                 _dialogService.HideLoading();

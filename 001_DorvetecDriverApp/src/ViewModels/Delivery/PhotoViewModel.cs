@@ -129,6 +129,8 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             catch (TaskCanceledException)
             {
                 _logger.Info("Cancel taking photo");
+                // A cancelled or timed-out upload comes after the loading dialog was shown.
+                _dialogService.HideLoading();
                 return;
             }
             catch (Exception ex)
@@ -138,8 +140,8 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
                 _dialogService.ShowToast(AppTranslations.Delivery_PhotoUploadError);
             }
 
-            // Both normal completion and the error path end here, so a loading dialog shown before
-            // a failure is always hidden.
+            // Both normal completion and the error path end here, and a cancel hides it above, so a
+            // loading dialog shown before a failure is always hidden.
             _dialogService.HideLoading();
         }
 

@@ -126,7 +126,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
 
             _dialogService.ShowLoading(AppTranslations.Delivery_Saving);
 
-            /* Catch errors if the save fails, the user still navigate away from the tag summary */
+            /* If the save fails, the driver is told and stays on the tag summary to save again */
             try
             {
                 _logger.Info("Saving scandata for pickup {id}", CurrentStop.Id);
@@ -142,6 +142,9 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             {
                 _logger.Warn(e, "Failed to save pickup scandata for delivery {id}", CurrentStop.Id);
                 Crashes.TrackError(e);
+                _dialogService.HideLoading();
+                _dialogService.ShowToast(AppTranslations.Delivery_UpdateError);
+                return;
             }
 
             // The modal is popped before the loading dialog is hidden, so the dialog stays over

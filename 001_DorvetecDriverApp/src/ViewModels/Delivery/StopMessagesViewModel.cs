@@ -57,6 +57,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
         /// stops at its next tick.
         /// </summary>
         private bool IsAutoRefreshOn;
+        private int _bindings;
 
         public StopMessagesViewModel(StopService stopService, IRouteApi routeApi, DialogService dialogService)
         {
@@ -78,8 +79,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
         }
 
         /// <summary>
-        /// Each call starts a new timer; calling Bind again before UnBind runs several polls side
-        /// by side.
+        /// Each call starts a new timer; the timer of an earlier call stops at its next tick.
         /// </summary>
         public void Bind(IEnumerable<StopMessage> messages, Stop stop)
         {
@@ -87,20 +87,21 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             _stop = stop;
             SetMessages(messages, stop);
             IsAutoRefreshOn = true;
+            var binding = ++_bindings;
             Device.StartTimer(TimeSpan.FromSeconds(20), () =>
             {
                 try
                 {
-                    if (IsAutoRefreshOn)
+                    if (IsAutoRefreshOn && binding == _bindings)
                     {
                         // Skips a tick while a refresh is still running, so slow requests don't
                         // stack up.
                         if (!IsRefreshing)
                         {
                             _logger.Info("Polling for new messages.");
-                            // The refresh is fire-and-forget; its errors are caught inside
-                            // RefreshAsync, not by the try around it.
-                            Task.Factory.StartNew(async () =>
+                            // The refresh is fire-and-forget on the main thread; its errors are
+                            // caught inside RefreshAsync, not by the try around it.
+                            Device.BeginInvokeOnMainThread(async () =>
                             {
                                 await RefreshAsync();
                             });
@@ -114,7 +115,8 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
                     _logger.Warn(ex, "handled exception occured while polling for routechanges");
                 }
 
-                // Returning false stops the timer, both after UnBind and after an exception.
+                // Returning false stops the timer after UnBind, after a later Bind and after an
+                // exception.
                 return false;
             });
         }
@@ -166,9 +168,8 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             try
             {
                 _logger.Info("Fetching messages for delivery {id}", _stop.Id);
-                // ConfigureAwait(false) lets SetMessages run off the UI thread, so ChatMessages
-                // may be changed from a background thread.
-                var result = await _routeApi.GetStopsAsync(_stopService.CurrentRoute.Id, _stop.Id).ConfigureAwait(false);
+                // Resumes on the UI thread, where the bound ChatMessages may be changed.
+                var result = await _routeApi.GetStopsAsync(_stopService.CurrentRoute.Id, _stop.Id);
                 _logger.Info("Fetched messages successfully.");
                 SetMessages(result, _stop);
             }

@@ -148,8 +148,9 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
                 _logger.Trace("Begin {command}", nameof(SaveScanningCommand));
                 if (CurrentStop != null)
                 {
-                    // Saving is blocked until a reason is given whenever an override is required.
-                    if (!RequireOverride || await OverrideScanningAsync())
+                    // Saving is blocked until a reason is given whenever an override is required and
+                    // not every expected parcel is scanned.
+                    if (!RequireOverride || (TotalExpectedParcels > 0 && TotalExpectedScanned == TotalExpectedParcels) || await OverrideScanningAsync())
                         await WaitAndPopAsync();
                 }
                 else
@@ -242,6 +243,8 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
                     if (!await OverrideScanningAsync(barcode))
                     {
                         CurrentStop.PickupDelivery.ScanData.Scanned.Remove(barcode);
+                        // Declined, so the same barcode may be scanned again.
+                        _LastScanned = "";
                         return;
                     }
                 }
@@ -259,6 +262,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
                     if (!await OverrideScanningAsync())
                     {
                         CurrentStop.PickupDelivery.ScanData.Loaded.Remove(barcode);
+                        _LastScanned = "";
                         return;
                     }
                 }
@@ -277,7 +281,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             // ignores them.
             if (RequireOverride)
             {
-                if (TotalExpectedParcels == TotalExpectedScanned)
+                if (TotalExpectedParcels > 0 && TotalExpectedParcels == TotalExpectedScanned)
                 {
                     await WaitAndPopAsync();
                     _LastScanned = "";
@@ -287,8 +291,8 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
         }
 
         /// <summary>
-        /// The screen closes and ReleaseScanningSaved is raised even when the save throws. The
-        /// error is only logged and reported to Crashes.
+        /// The screen closes and ReleaseScanningSaved is raised once the save succeeds. When it
+        /// throws, the error is logged and reported, the driver is told and the screen stays.
         /// </summary>
         private async Task WaitAndPopAsync()
         {
@@ -312,6 +316,9 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             {
                 _logger.Warn(e, "Failed to save scandata for delivery {id}", CurrentStop.Id);
                 Crashes.TrackError(e);
+                _dialogService.HideLoading();
+                _dialogService.ShowToast(AppTranslations.Delivery_UpdateError);
+                return;
             }
 
             ReleaseScanningSaved?.Invoke(this, EventArgs.Empty);

@@ -644,17 +644,17 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
                 // Simulated "back"
                 if (subStatus == null)
                     return false;
+            }
 
-                // Ensure that driver provides any required comment when sub status requires input, such as for parcel is damaged etc
-                if (subStatus.RequireUserInput)
-                {
-                    string input = await _dialogService.PromptAsync(AppTranslations.Delivery_ChoiceComment);
-                    // Example: input "box torn" with existing "left at door" gives "box torn, left
-                    // at door". An empty input with no existing comment rejects the choice.
-                    DriverComment = (string.IsNullOrEmpty(DriverComment)) ? input : string.Join(", ", input, DriverComment);
-                    if (string.IsNullOrEmpty(DriverComment))
-                        return false;
-                }
+            // Ensure that driver provides any required comment when sub status requires input, such as for parcel is damaged etc
+            if (subStatus.RequireUserInput)
+            {
+                string input = await _dialogService.PromptAsync(AppTranslations.Delivery_ChoiceComment);
+                // Example: input "box torn" with existing "left at door" gives "box torn, left
+                // at door". An empty input with no existing comment rejects the choice.
+                DriverComment = (string.IsNullOrEmpty(DriverComment)) ? input : string.Join(", ", input, DriverComment);
+                if (string.IsNullOrEmpty(DriverComment))
+                    return false;
             }
 
             // Track sub status of the user selections for later processing by the backoffice
@@ -831,8 +831,10 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
 
         private async Task OpenSignatureAsync()
         {
-            // The signature view is not opened while the messages view is on the modal stack.
-            var messagesOpen = Navigation.ModalStack.Any(x => x.GetType() == typeof(StopMessagesView));
+            // The signature view is not opened while the messages view is open (pushed, not modal)
+            // or a signature view is already on the modal stack.
+            var messagesOpen = Navigation.NavigationStack.Any(x => x.GetType() == typeof(StopMessagesView))
+                || Navigation.ModalStack.OfType<NavigationPage>().Any(x => x.RootPage is SignatureView);
 
             if (!messagesOpen)
                 await PushModalAsync(new SignatureView(SignatureViewModel));

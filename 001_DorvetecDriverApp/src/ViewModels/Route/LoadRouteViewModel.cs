@@ -204,10 +204,21 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 				{
 					if (CheckForRoute)
 					{
-						// The fetch runs off the timer callback and is not awaited, so the
-						// callback returns at once. Overlapping fetches are dropped by the
-						// IsGettingRoute guard in GetRouteAsync.
-						Task.Factory.StartNew(async () => await GetRouteAsync());
+						// The fetch is posted to the main thread and not awaited, so the callback
+						// returns at once. Overlapping fetches are dropped by the IsGettingRoute
+						// guard in GetRouteAsync.
+						MainThread.BeginInvokeOnMainThread(async () =>
+						{
+							try
+							{
+								await GetRouteAsync();
+							}
+							catch (Exception e)
+							{
+								_logger.Warn(e, "Failed polling for route changes");
+								Microsoft.AppCenter.Crashes.Crashes.TrackError(e);
+							}
+						});
 					}
 
 					return CheckForRoute;
@@ -225,44 +236,50 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 			}
 			IsGettingRoute = true;
 			OnPropertyChanged(nameof(IsGettingRoute));
-			await _stopService.FetchRouteAsync();
-			// Route settings are rebuilt from the freshly fetched stops before any navigation, so
-			// the views pushed below see settings for the current stops.
-			SettingsHelper.InitRouteSettings(Stops.ToList());
-			if (Route is not null)
+			try
 			{
-				RouteLoaded?.Invoke(this, EventArgs.Empty);
-				
-				// A route that is already started skips this screen and opens the driving view,
-				// either guided stop by stop or as a list.
-				if (Route.Status == RouteStatusEnum.STARTED)
+				await _stopService.FetchRouteAsync();
+				// Route settings are rebuilt from the freshly fetched stops before any navigation, so
+				// the views pushed below see settings for the current stops.
+				SettingsHelper.InitRouteSettings(Stops.ToList());
+				if (Route is not null)
 				{
-					if (SettingsHelper.GuidedDriving)
+					RouteLoaded?.Invoke(this, EventArgs.Empty);
+				
+					// A route that is already started skips this screen and opens the driving view,
+					// either guided stop by stop or as a list.
+					if (Route.Status == RouteStatusEnum.STARTED)
 					{
-						_dialogService.ShowLoading(AppTranslations.common_Loading);
-						await _stopService.GetNextInProgress();
-						_dialogService.HideLoading();
+						if (SettingsHelper.GuidedDriving)
+						{
+							_dialogService.ShowLoading(AppTranslations.common_Loading);
+							await _stopService.GetNextInProgress();
+							_dialogService.HideLoading();
 
-						SetMainPage(new StopView());
-					}
-					else
-					{
-						await PushModalAsync(DrivingList.Instance);
+							SetMainPage(new StopView());
+						}
+						else
+						{
+							await PushModalAsync(DrivingList.Instance);
+						}
 					}
 				}
+				else
+				{
+					_logger.Info("Route is null, going to root view");
+					// With no route, the app returns to the root view before the stop service is
+					// reset, so no page stays bound to stale stops.
+					await PopToRootAsync();
+					_stopService.Reset();
+				}
 			}
-			else
+			finally
 			{
-				_logger.Info("Route is null, going to root view");
-				// With no route, the app returns to the root view before the stop service is
-				// reset, so no page stays bound to stale stops.
-				await PopToRootAsync();
-				_stopService.Reset();
+				// Cleared even when the fetch or the navigation throws, so later calls are not
+				// turned away by the guard above.
+				IsRefreshing = false;
+				IsGettingRoute = false;
 			}
-			// These flags are cleared only when the fetch completes normally. If FetchRouteAsync
-			// throws, IsGettingRoute stays true and every later call returns early.
-			IsRefreshing = false;
-			IsGettingRoute = false;
 			// Every computed property here reads the stop service, so a full refresh is raised
 			// after each fetch instead of tracking single changes.
 			RaiseAllPropertiesChanged();
@@ -362,6 +379,8 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 		async Task StartRouteAsync()
 		{
 			_logger.Trace("Starting Route {routeNumber}", Route.RouteNumber);
+			// Set before the confirmations, so repeated taps are ignored while dialogs are open.
+			IsStartingRoute = true;
 
 			if (this.SettingsHelper.LoadScanRoute)
 			{
@@ -385,6 +404,7 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 						{
 							_logger.Info("User confirmed to keep scanning");
 							// Continue scan if user canceled confirmation
+							IsStartingRoute = false;
 							await PushLoadScanningView();
 							return;
 						}
@@ -406,6 +426,7 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 					{
 						_logger.Info("User confirmed to keep scanning");
 						// Continue scan if user canceled confirmation
+						IsStartingRoute = false;
 						await PushLoadScanningView();
 						return;
 					}
@@ -423,10 +444,10 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 			}
 			else
 			{
-				// RouteDate parses to local midnight with no time zone, and it is compared with
-				// today's UTC date, so around midnight the early-start warning can shift by a day.
+				// RouteDate parses to local midnight with no time zone, so it is compared with
+				// today's local date.
 				var startDate = DateTime.Parse(Route.RouteDate);
-				var isAfterStartDate = DateTime.UtcNow.Date >= startDate;
+				var isAfterStartDate = DateTime.Now.Date >= startDate;
 
 				if (!isAfterStartDate && !await _dialogService.ConfirmAsync("Start", AppTranslations.RouteView_Warning_Start_Early))
 				{
@@ -437,9 +458,6 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 			TrackEvent("Start Route", new Dictionary<string, string> {
 				{ "RouteNumber", Route.RouteNumber }
 			});
-			// This is set only after the confirmations, so the guard against repeated taps is off
-			// while dialogs are open.
-			IsStartingRoute = true;
 
 			try
 			{

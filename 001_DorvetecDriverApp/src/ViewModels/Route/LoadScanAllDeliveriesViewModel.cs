@@ -165,11 +165,13 @@ namespace Dorvetec.Driver.App.ViewModels.Route
             UndoPreviousScanCommand = new Command(() =>
             {
                 _logger.Trace("Executing undo last scanned command");
-                // Removes only the in-memory entry; the barcode stays in the stop's Loaded list,
-                // and a delivery that was saved keeps its id in FullyLoadedStopIds.
+                // Removes the entry and its barcode from the stop's Loaded list; a delivery that
+                // was saved keeps its id in FullyLoadedStopIds.
                 if (ScannedParcels.Any())
                 {
+                    var lastScanned = ScannedParcels[ScannedParcels.Count - 1];
                     ScannedParcels.RemoveAt(ScannedParcels.Count - 1);
+                    _stopService.Stops.First(x => x.IsDelivery && x.Id == lastScanned.DeliveryId).PickupDelivery.ScanData.Loaded.Remove(lastScanned.Barcode);
                     RaisePropertiesChanged();
                 }
             });
@@ -266,13 +268,16 @@ namespace Dorvetec.Driver.App.ViewModels.Route
                 catch (Exception e)
                 {
                     Crashes.TrackError(e);
+                    _dialogService.ShowToast(AppTranslations.Delivery_UpdateError);
                 }
             }
 
             RaisePropertiesChanged();
 
             _dialogService.HideLoading();
-            if (AreAllPlannedParcelsScanned())
+            // The modal stays open while a fully loaded delivery is not saved, so it can be saved
+            // again.
+            if (AreAllPlannedParcelsScanned() && fullyLoadedDeliveries.All(x => FullyLoadedStopIds.Contains(x.Id)))
             {
                 await PopModalAsync();
             }
@@ -315,6 +320,7 @@ namespace Dorvetec.Driver.App.ViewModels.Route
                 catch (Exception e)
                 {
                     Crashes.TrackError(e);
+                    _dialogService.ShowToast(AppTranslations.Delivery_UpdateError);
                     // Stops at the first failed save and leaves the modal open; deliveries already
                     // saved in this loop stay saved.
                     return;

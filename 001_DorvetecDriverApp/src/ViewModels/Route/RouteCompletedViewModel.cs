@@ -91,7 +91,7 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 
         public async Task LoadAsync()
         {
-            _logger.Trace("Begin loading {viewModel} for route {routeNumber}", nameof(RouteCompletedViewModel), _stopService.CurrentRoute.RouteNumber);
+            _logger.Trace("Begin loading {viewModel} for route {routeNumber}", nameof(RouteCompletedViewModel), _stopService.CurrentRoute?.RouteNumber);
             try
             {
                 _dialogService.ShowLoading(AppTranslations.common_Loading);

@@ -59,11 +59,14 @@ namespace Dorvetec.Driver.App.Views.Delivery
         }
         /// <summary>
         /// async void, so exceptions from the awaited calls are not returned to the caller.
+        /// Polling starts before the refresh is awaited, so a page left meanwhile stops it in
+        /// OnDisappearing.
         /// </summary>
         protected override async void OnAppearing()
         {
             _logger.Trace("{view} Appeared", nameof(DrivingList));
             base.OnAppearing();
+            ViewModel.StartPollingForRouteChanges();
 
             // Wait for the refresh so the completion check below sees current stops. If Deliveries
             // is empty, All returns true and the route is marked completed.
@@ -73,8 +76,6 @@ namespace Dorvetec.Driver.App.Views.Delivery
             {
                 await ViewModel.RouteCompleted();
             }
-
-            ViewModel.StartPollingForRouteChanges();
         }
 
         protected override void OnDisappearing()

@@ -95,10 +95,11 @@ namespace Dorvetec.Driver.App.Views.Delivery
 
         private void ScannerView_OnScanResult(Result result)
         {
-            // The scanner reports the same code repeatedly while it stays in view; comparing with
-            // the label already showing it makes each code beep and count once until it is
-            // cleared.
-            if (CurrentBarcodePreview.Text == result.Text)
+            // Codes are taken only while scanning is on (with the manual scan button, while it is
+            // held). The scanner reports the same code repeatedly while it stays in view;
+            // comparing with the label already showing it makes each code beep and count once
+            // until it is cleared.
+            if (!IsScanning || CurrentBarcodePreview.Text == result.Text)
                 return;
 
             AudioUtil.Beep();

@@ -35,10 +35,6 @@ namespace Dorvetec.Driver.App.Views.Delivery
             _logger = LogManager.GetLogger(this.GetType().Name);
             InitializeComponent ();
             this.SetViewModel<ScanPickupTagViewModel>(vm => ViewModel = vm);
-            // SummaryUpdated puts focus back on the hidden input so the next wedge scan lands
-            // there. It is subscribed once here but removed in OnDisappearing, so focus stops
-            // following updates after the page reappears.
-            ViewModel.SummaryUpdated += FocusBarcodeInput;
         }
 
         protected override void OnAppearing()
@@ -52,6 +48,9 @@ namespace Dorvetec.Driver.App.Views.Delivery
             {
                 ViewModel.OnScanned(args.Barcode);
             });
+            // SummaryUpdated puts focus back on the hidden input so the next wedge scan lands
+            // there. It is subscribed on each appearance and removed in OnDisappearing.
+            ViewModel.SummaryUpdated += FocusBarcodeInput;
             ViewModel.RaisePropertiesChanged();
         }
 

@@ -41,7 +41,6 @@ namespace Dorvetec.Driver.App.Views.Delivery
             _logger = LogManager.GetLogger(GetType().Name);
             InitializeComponent();
             this.SetViewModel<ViewModels.Delivery.StopScanViewModel>(vm => ViewModel = vm);
-            ViewModel.SummaryUpdated += FocusBarcodeInput;
         }
 
         protected override void OnAppearing()
@@ -56,6 +55,8 @@ namespace Dorvetec.Driver.App.Views.Delivery
                 await ViewModel.OnScannedAsync(args.Barcode);
             });
 
+            // Removed again in OnDisappearing, so the shared page refocuses each time it is shown.
+            ViewModel.SummaryUpdated += FocusBarcodeInput;
             // Refreshes bindings, since a reused page may show stale values.
             ViewModel.Init();
             ViewModel.RaisePropertiesChanged();
@@ -66,8 +67,6 @@ namespace Dorvetec.Driver.App.Views.Delivery
             _logger.Trace("{view} Disappeared", nameof(StopScanWithKeyboardWedgeView));
             base.OnDisappearing();
             MessagingCenter.Unsubscribe<IScanningReceiver, IOnScannedArgs>(this, "SCAN");
-            // OnAppearing does not subscribe this handler again, so after the first disappearance
-            // summary updates no longer move focus.
             ViewModel.SummaryUpdated -= FocusBarcodeInput;
         }
 
