@@ -17,17 +17,8 @@ namespace Dorvetec.Driver.App.Components.Behaviours
         /// </summary>
         const int Duration = 1000;
         Timer _timer;
-        /// <summary>
-        /// Written on the UI thread and read on the timer thread, so it is volatile.
-        /// </summary>
-        volatile bool _isReleased;
         readonly object _syncObject = new object();
         object _sender;
-
-        public PressButtonBehavior()
-        {
-            _isReleased = true;
-        }
 
         protected override void OnAttachedTo(Button button)
         {
@@ -96,13 +87,11 @@ namespace Dorvetec.Driver.App.Components.Behaviours
 
         void Button_Pressed(object sender, EventArgs e)
         {
-            _isReleased = false;
             InitializeTimer();
         }
 
         void Button_Released(object sender, EventArgs e)
         {
-            _isReleased = true;
             CancelTimer(false);
         }
 

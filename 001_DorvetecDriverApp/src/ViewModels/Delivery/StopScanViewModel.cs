@@ -111,6 +111,10 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
         /// scanned gives 0.
         /// </summary>
         public double ScanProgress => TotalExpectedScanned <= 0 ? 0 : (double)TotalExpectedScanned / (double)TotalExpectedParcels;
+        /// <summary>
+        /// True when parcels are expected and every one of them is scanned.
+        /// </summary>
+        private bool AllExpectedScanned => TotalExpectedParcels > 0 && TotalExpectedScanned == TotalExpectedParcels;
         public ICommand SaveScanningCommand { get; }
         public ICommand UndoPreviousScanCommand { get; }
 
@@ -150,7 +154,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
                 {
                     // Saving is blocked until a reason is given whenever an override is required and
                     // not every expected parcel is scanned.
-                    if (!RequireOverride || (TotalExpectedParcels > 0 && TotalExpectedScanned == TotalExpectedParcels) || await OverrideScanningAsync())
+                    if (!RequireOverride || AllExpectedScanned || await OverrideScanningAsync())
                         await WaitAndPopAsync();
                 }
                 else
@@ -281,7 +285,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             // ignores them.
             if (RequireOverride)
             {
-                if (TotalExpectedParcels > 0 && TotalExpectedParcels == TotalExpectedScanned)
+                if (AllExpectedScanned)
                 {
                     await WaitAndPopAsync();
                     _LastScanned = "";

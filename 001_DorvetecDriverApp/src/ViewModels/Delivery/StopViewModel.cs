@@ -833,10 +833,10 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
         {
             // The signature view is not opened while the messages view is open (pushed, not modal)
             // or a signature view is already on the modal stack.
-            var messagesOpen = Navigation.NavigationStack.Any(x => x.GetType() == typeof(StopMessagesView))
+            var messagesOrSignatureOpen = Navigation.NavigationStack.Any(x => x.GetType() == typeof(StopMessagesView))
                 || Navigation.ModalStack.OfType<NavigationPage>().Any(x => x.RootPage is SignatureView);
 
-            if (!messagesOpen)
+            if (!messagesOrSignatureOpen)
                 await PushModalAsync(new SignatureView(SignatureViewModel));
         }
 
