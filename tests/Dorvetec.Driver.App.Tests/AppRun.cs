@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -9,6 +10,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xamarin.Essentials;
+using Xamarin.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -73,6 +75,28 @@ namespace Dorvetec.Driver.App.Tests
         {
             See(element);
             Assert.True(Phone.Type(Phone.Elements.First(e => e.Text.Contains(element)).Number, text));
+        }
+
+        /// <summary>
+        /// The timers the app starts from now on, with their intervals.
+        /// </summary>
+        public List<(TimeSpan Interval, Func<bool> Tick)> SpyOnTimers()
+        {
+            var timers = new List<(TimeSpan Interval, Func<bool> Tick)>();
+            Phone.Run(() => Device.PlatformServices = TimerSpy.Wrap(Device.PlatformServices, timers));
+            return timers;
+        }
+
+        /// <summary>
+        /// Takes the stop off the server, which then refuses saves to it, until the returned action puts it back.
+        /// </summary>
+        public Action TakeOffServer(string stopId)
+        {
+            var stops = Server.Drivers.Where(d => d.Route != null).Select(d => d.Route.Stops).First(s => s.Exists(x => x.Id == stopId));
+            var index = stops.FindIndex(s => s.Id == stopId);
+            var stop = stops[index];
+            stops.RemoveAt(index);
+            return () => stops.Insert(index, stop);
         }
 
         /// <summary>

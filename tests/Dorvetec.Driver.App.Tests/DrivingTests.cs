@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using Acr.UserDialogs;
-using Xamarin.Forms;
 using Xunit;
 using ServerRoute = Dorvetec.Driver.Backend.Route;
 
@@ -129,8 +127,7 @@ namespace Dorvetec.Driver.App.Tests
         {
             using var app = new AppRun();
             var route = Route(app, "bo@example.com", "started");
-            var timers = new List<(TimeSpan Interval, Func<bool> Tick)>();
-            app.Phone.Run(() => Device.PlatformServices = TimerSpy.Wrap(Device.PlatformServices, timers));
+            var timers = app.SpyOnTimers();
             Bo(app);
             app.See("R202");
 

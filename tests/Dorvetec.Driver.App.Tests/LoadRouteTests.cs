@@ -117,8 +117,7 @@ namespace Dorvetec.Driver.App.Tests
         public void RoutePagePollsEveryTwoMinutesWhileItIsShown()
         {
             using var app = new AppRun();
-            var timers = new List<(TimeSpan Interval, Func<bool> Tick)>();
-            app.Phone.Run(() => Device.PlatformServices = TimerSpy.Wrap(Device.PlatformServices, timers));
+            var timers = app.SpyOnTimers();
             app.LogIn();
             app.See("Load route R101");
             var tick = timers.Single(t => t.Interval == TimeSpan.FromMinutes(2)).Tick;
@@ -167,14 +166,11 @@ namespace Dorvetec.Driver.App.Tests
             app.Tap(Undo);
             app.See("0 / 1");
             app.Phone.Scan("P-1003");
-            var stops = app.Server.Drivers[0].Route.Stops;
-            var s13 = stops.Find(s => s.Id == "s13");
-            var index = stops.IndexOf(s13);
-            stops.Remove(s13);
+            var putBack = app.TakeOffServer("s13");
             app.Tap(Next);
             app.Toast("Could not save the stop. Try again.");
             app.See("JOHAN LUND");
-            stops.Insert(index, s13);
+            putBack();
             app.Tap(Next);
             app.See("MARIA HOLM");
             Saved(app, "s13", "P-1003");
@@ -273,13 +269,10 @@ namespace Dorvetec.Driver.App.Tests
             app.Toast("This parcel is already scanned", 20000);
             app.Phone.Scan("P-1003");
             Saved(app, "s13", "P-1003");
-            var stops = app.Server.Drivers[0].Route.Stops;
-            var s12 = stops.Find(s => s.Id == "s12");
-            var index = stops.IndexOf(s12);
-            stops.Remove(s12);
+            var putBack = app.TakeOffServer("s12");
             app.Phone.Scan("P-1001");
             app.Toast("Could not save the stop. Try again.");
-            stops.Insert(index, s12);
+            putBack();
             app.Tap(Undo);
             app.Phone.Scan("P-1001");
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -237,14 +236,11 @@ namespace Dorvetec.Driver.App.Tests
             app.See("0 / 2");
             app.Tap("row: X-2");
             app.Pick("Yes");
-            var stops = app.Server.Drivers[0].Route.Stops;
-            var s12 = StopOf(app.Server, "s12");
-            var index = stops.IndexOf(s12);
-            stops.Remove(s12);
+            var putBack = app.TakeOffServer("s12");
             app.Tap("<[icon F133]>");
             app.Pick("OK", "customer keeps them");
             app.Toast("Could not save the stop. Try again.");
-            stops.Insert(index, s12);
+            putBack();
             app.Tap("<[icon F133]>");
             app.Pick("OK", "customer keeps them");
             app.See("<Select status>");
@@ -349,8 +345,7 @@ namespace Dorvetec.Driver.App.Tests
                 return app.Phone.Elements.SkipWhile(e => e.Text != "<Messages>").ElementAtOrDefault(1)?.Text;
             }
             Assert.True(app.Phone.WaitFor(() => Unread() == "2", 10000));
-            var timers = new List<(TimeSpan Interval, Func<bool> Tick)>();
-            app.Phone.Run(() => Device.PlatformServices = TimerSpy.Wrap(Device.PlatformServices, timers));
+            var timers = app.SpyOnTimers();
             var offMainThread = false;
             Get<StopMessagesViewModel>().ChatMessages.CollectionChanged += (s, e) => offMainThread |= Device.IsInvokeRequired;
             app.Tap("<Messages>");
