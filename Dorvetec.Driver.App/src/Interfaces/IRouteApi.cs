@@ -57,11 +57,8 @@ namespace Dorvetec.Driver.App.Interfaces
         [Put("/v1/routes/{routeId}/stops/{stopId}/stopmessages/readall")]
         Task ReadAllMessagesAsync(string routeId, string stopId);
 
-        /// <summary>
-        /// Same method name as the route stop list; overloads are told apart by argument count.
-        /// </summary>
         [Get("/v1/routes/{routeId}/stops/{stopId}/stopmessages")]
-        Task<IEnumerable<StopMessage>> GetStopsAsync([AliasAs("routeId")] string routeId, string stopId);
+        Task<IEnumerable<StopMessage>> GetStopMessagesAsync([AliasAs("routeId")] string routeId, string stopId);
 
         [Post("/v1/stops/{stopId}/scanning")]
         Task SaveScanningAsync([AliasAs("stopId")] string stopId, [Body] DeliveryScanData scanning);

@@ -276,8 +276,8 @@ namespace Dorvetec.Driver.App.Services
         {
             // The first pickup still in "loaded" or "loadedissue" state; while one exists the
             // drop-off cannot complete and that pickup becomes current.
-            var pendingPickups = (await _routeApi.GetStopsAsync(CurrentRoute.Id)).FirstOrDefault(x => (x.IsPickup && x.Status == "loaded") || (x.IsPickup && x.Status == "loadedissue"));
-            if (pendingPickups == null)
+            var pendingPickup = (await _routeApi.GetStopsAsync(CurrentRoute.Id)).FirstOrDefault(x => (x.IsPickup && x.Status == "loaded") || (x.IsPickup && x.Status == "loadedissue"));
+            if (pendingPickup == null)
             {
                 AtDropOff = false;
                 try
@@ -310,15 +310,14 @@ namespace Dorvetec.Driver.App.Services
             else
             {
                 AtDropOff = true;
-                CurrentStop = pendingPickups;
+                CurrentStop = pendingPickup;
             }
             
         }
 
         public async Task<IEnumerable<StopMessage>> GetStopMessages()
         {
-            // Resolves to the stop-messages overload because two string arguments are passed.
-            return await _routeApi.GetStopsAsync(CurrentRoute?.Id, CurrentStop.Id);
+            return await _routeApi.GetStopMessagesAsync(CurrentRoute?.Id, CurrentStop.Id);
         }
 
         public async Task LoadRoute()

@@ -100,14 +100,14 @@ namespace Dorvetec.Driver.App.Services
         /// </summary>
         public async Task<AuthToken> GetTokenAsync()
         {
-            var tokenStr = await GetAuthTokenAsync();
-            if (tokenStr == null)
+            var token = await GetAuthTokenAsync();
+            if (token == null)
             {
                 await SilentLoginAsync();
-                tokenStr = await GetAuthTokenAsync();
+                token = await GetAuthTokenAsync();
             }
 
-            return tokenStr;
+            return token;
         }
 
         #endregion
@@ -203,9 +203,8 @@ namespace Dorvetec.Driver.App.Services
             var authentication = await CrossFingerprint.Current.IsAvailableAsync(false);
             if (authentication)
             {
-                var newPass = password;
                 var storedPass = await GetStoredPassword();
-                authentication = newPass != storedPass;
+                authentication = password != storedPass;
             }
             if (authentication && rememberMe)
             {

@@ -62,7 +62,7 @@ namespace Dorvetec.Driver.App.Services.Settings
                 // A 404 only adds an Info line; it is still reported and logged as a warning like
                 // any other failure. Every error is swallowed, so loading goes on without customer
                 // settings.
-                if (ex is ApiException ex3 && ex3.StatusCode == HttpStatusCode.NotFound)
+                if (ex is ApiException apiException && apiException.StatusCode == HttpStatusCode.NotFound)
                     _logger.Log(LogLevel.Info, "No settings found for haulier");
 
                 Crashes.TrackError(ex);
@@ -84,7 +84,7 @@ namespace Dorvetec.Driver.App.Services.Settings
             {
                 // As with configurations, a 404 only adds an Info line. Every failure is
                 // swallowed, and the customer then gets the default status lists.
-                if (ex is ApiException ex3 && ex3.StatusCode == HttpStatusCode.NotFound)
+                if (ex is ApiException apiException && apiException.StatusCode == HttpStatusCode.NotFound)
                     _logger.Log(LogLevel.Info, "No pod options found for haulier");
 
                 Crashes.TrackError(ex);

@@ -75,10 +75,10 @@ namespace Dorvetec.Driver.App.Services.Tracking
             }
             LastPing = DateTime.Now;
 
-            var res = 0;
+            var metersMoved = 0;
             // The minimum interval grows with speed: at 20 m/s a position is sent at most every 4
             // s; with no speed only the other rules apply.
-            double? xseconds = location.Speed is null ? null : (location.Speed / 5);
+            double? minIntervalSeconds = location.Speed is null ? null : (location.Speed / 5);
             var seconds = 0;
             var secondsTotal = 120;
             var isCloseToStopPoint = false;
@@ -101,14 +101,14 @@ namespace Dorvetec.Driver.App.Services.Tracking
                 // 5 s, so updates are sent more often near the stop.
                 if (stopPoint.CalculateDistance(location, DistanceUnits.Kilometers) * 1000 <= 500)
                 {
-                    xseconds = 5;
+                    minIntervalSeconds = 5;
                     isCloseToStopPoint = true;
                 }
             }
 
             if (LastTrackedLocation != null)
             {
-                res = (int)(Location.CalculateDistance(location, LastTrackedLocation, DistanceUnits.Kilometers) * 1000);
+                metersMoved = (int)(Location.CalculateDistance(location, LastTrackedLocation, DistanceUnits.Kilometers) * 1000);
                 // seconds stays -1 until a first send has set the timestamp; then every send limit
                 // is skipped.
                 seconds = Convert.ToInt32(LastTrackedLocationTimeStamp != DateTime.MinValue ? DateTime.Now.Subtract(LastTrackedLocationTimeStamp).TotalSeconds : -1);
@@ -120,14 +120,14 @@ namespace Dorvetec.Driver.App.Services.Tracking
                     if (seconds <= 10 && !isCloseToStopPoint)
                         return;
 
-                    if (seconds <= xseconds)
+                    if (seconds <= minIntervalSeconds)
                     {
                         return;
                     }
 
                     // A driver who moved 5 m or less is sent again only after 120 s, for example a
                     // parked truck.
-                    if (seconds <= secondsTotal && res <= 5)
+                    if (seconds <= secondsTotal && metersMoved <= 5)
                     {
                         return;
                     }
@@ -145,7 +145,7 @@ namespace Dorvetec.Driver.App.Services.Tracking
                     Longitude = location.Longitude,
                     Accuracy = location.Accuracy,
                     Bearing = (int?)location.Course,
-                    MetersMoved = res,
+                    MetersMoved = metersMoved,
                     SecondsSinceLastUpdate = seconds,
                     Speed = (int?)location.Speed
                 });

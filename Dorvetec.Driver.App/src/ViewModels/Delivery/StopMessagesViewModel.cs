@@ -169,7 +169,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             {
                 _logger.Info("Fetching messages for delivery {id}", _stop.Id);
                 // Resumes on the UI thread, where the bound ChatMessages may be changed.
-                var result = await _routeApi.GetStopsAsync(_stopService.CurrentRoute.Id, _stop.Id);
+                var result = await _routeApi.GetStopMessagesAsync(_stopService.CurrentRoute.Id, _stop.Id);
                 _logger.Info("Fetched messages successfully.");
                 SetMessages(result, _stop);
             }
