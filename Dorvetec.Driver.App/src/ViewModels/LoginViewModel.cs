@@ -158,8 +158,8 @@ namespace Dorvetec.Driver.App.ViewModels
 
             if (!IsScanModeSet() && !SettingsHelper.IsBuiltInScanningSupported())
             {
-                var useScanninUnit = await _dialogService.ConfirmAsync(AppTranslations.LoginView_BarcodeScanningOption, AppTranslations.LoginView_UseScanningUnitDialogText);
-                ToggleFingerScanner(useScanninUnit);
+                var useScanningUnit = await _dialogService.ConfirmAsync(AppTranslations.LoginView_BarcodeScanningOption, AppTranslations.LoginView_UseScanningUnitDialogText);
+                ToggleFingerScanner(useScanningUnit);
             }
 
             // A biometric success signs in at once with the stored password. On failure the

@@ -198,7 +198,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
         /// </summary>
         private void RaiseAllPropertiesChanged()
         {
-            _logger.Info("properties updated for {viewModel}", "DrivingListViewModel");
+            _logger.Info("properties updated for {viewModel}", nameof(DrivingListViewModel));
             OnPropertyChanged(nameof(Route));
             OnPropertyChanged(nameof(IsGettingRoute));
             OnPropertyChanged(nameof(IsRouteVisible));
@@ -337,7 +337,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
                 // ItemCount comes from the full group, so a collapsed header still shows the real
                 // stop count. For example, "Completed (4)" stays even when the copy holds no
                 // stops.
-                var collapsedGroup = new DeliveryGroup(group.Heading, group.Expanded)
+                var visibleGroup = new DeliveryGroup(group.Heading, group.Expanded)
                 {
                     ItemCount = group.Count
                 };
@@ -345,10 +345,10 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
                 {
                     foreach (var deliveryStop in group)
                     {
-                        collapsedGroup.Add(deliveryStop);
+                        visibleGroup.Add(deliveryStop);
                     }
                 }
-                newGroupedDeliveries.Add(collapsedGroup);
+                newGroupedDeliveries.Add(visibleGroup);
             }
             ExpandedGroupedDeliveries = newGroupedDeliveries;
         }

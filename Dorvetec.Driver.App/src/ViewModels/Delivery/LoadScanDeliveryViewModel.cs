@@ -131,7 +131,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
         /// Planned parcels scanned divided by planned total. For example, 3 of 4 gives 0.75. The
         /// result is 0 when nothing planned has been scanned or the stop has no ScanData.
         /// </summary>
-        public double ScanProgress => TotalPlannedParcelsScanned > 0 && TotalParcels.HasValue ? (double)TotalPlannedParcelsScanned / (double)TotalParcels.Value : 0;
+        public double ScanProgress => TotalPlannedParcelsScanned > 0 && TotalParcels.HasValue ? (double)TotalPlannedParcelsScanned / TotalParcels.Value : 0;
         /// <summary>
         /// current barcode being scanned
         /// </summary>
@@ -365,14 +365,14 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             if (CurrentStop != null)
             {
                 // set current delivery to next delivery, and update CurrentDeliveryScanned codes from all ScannedCodes.
-                var currentDeliveryIndex = DeliveriesToScan.IndexOf(CurrentStop) - 1;
+                var nextDeliveryIndex = DeliveriesToScan.IndexOf(CurrentStop) - 1;
                 // Cleared first so that an index of -1 (no lower stop) leaves CurrentStop null.
                 // That null closes the modal below.
                 CurrentStop = null;
                 try
                 {
-                    if (currentDeliveryIndex >= 0 && currentDeliveryIndex <= DeliveriesToScan.Count - 1)
-                        CurrentStop = DeliveriesToScan.ElementAtOrDefault(currentDeliveryIndex);
+                    if (nextDeliveryIndex >= 0 && nextDeliveryIndex <= DeliveriesToScan.Count - 1)
+                        CurrentStop = DeliveriesToScan.ElementAtOrDefault(nextDeliveryIndex);
                 }
                 catch (ArgumentOutOfRangeException ex)
                 {

@@ -24,7 +24,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
     {
         private readonly DialogService _dialogService;
         private readonly StopService _stopService;
-        private readonly IRouteApi _deliveryApi;
+        private readonly IRouteApi _routeApi;
         private ObservableRangeCollection<string> scannedPickupCodes = new ObservableRangeCollection<string>();
 
         public EventHandler SummaryUpdated;
@@ -70,7 +70,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
         {
             _dialogService = dialogService;
             _stopService = stopService;
-            _deliveryApi = routeApi;
+            _routeApi = routeApi;
             UndoPreviousScanCommand = new Command(RemoveLastScannedCode);
             SaveScanningAndPopAsync = new AsyncCommand(async () => await SaveAndPopAsync());
         }
@@ -130,7 +130,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
             try
             {
                 _logger.Info("Saving scandata for pickup {id}", CurrentStop.Id);
-                await _deliveryApi.SaveScanningAsync(CurrentStop.Id, new DeliveryScanData
+                await _routeApi.SaveScanningAsync(CurrentStop.Id, new DeliveryScanData
                 {
                     Override = CurrentStop.PickupDelivery.ScanData.Override,
                     OverrideReason = CurrentStop.PickupDelivery.ScanData.OverrideReason,

@@ -110,7 +110,7 @@ namespace Dorvetec.Driver.App.ViewModels.Delivery
         /// 4 expected gives 0.75. The guard is on the scanned count, so zero expected with zero
         /// scanned gives 0.
         /// </summary>
-        public double ScanProgress => TotalExpectedScanned <= 0 ? 0 : (double)TotalExpectedScanned / (double)TotalExpectedParcels;
+        public double ScanProgress => TotalExpectedScanned <= 0 ? 0 : (double)TotalExpectedScanned / TotalExpectedParcels;
         /// <summary>
         /// True when parcels are expected and every one of them is scanned.
         /// </summary>

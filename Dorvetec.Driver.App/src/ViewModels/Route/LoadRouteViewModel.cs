@@ -417,9 +417,9 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 				// deliveries needing a scan with two of them loaded gives 2 < 4, so the driver is
 				// asked to confirm.
 				var numberDeliveriesWithItems = deliveriesWithScanData.Count(x => x.PickupDelivery.ScanData.Loaded.Count > 0);
-				var numberDeliveriesInStop = Deliveries.Count(x => SettingsHelper.SkipParcelScan(x) == false);
+				var numberDeliveriesRequiringScan = Deliveries.Count(x => SettingsHelper.SkipParcelScan(x) == false);
 
-				if (numberDeliveriesWithItems < numberDeliveriesInStop)
+				if (numberDeliveriesWithItems < numberDeliveriesRequiringScan)
 				{
 					_logger.Info("Loaded deliveries is less than deliveries requering scanning, Waiting for confirmation");
 					if (await _dialogService.ConfirmAsync("Scanning", AppTranslations.RouteView_ParcelsMissingError) == false)
@@ -502,8 +502,8 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 
 			// if number loaded is less than number of deliveries requering scanning -> return true
 			var numberDeliveriesWithItems = deliveriesWithScanData.Count(x => x.PickupDelivery.ScanData.Loaded.Count > 0);
-			var numberDeliveriesInStop = Deliveries.Count(x => SettingsHelper.SkipParcelScan(x) == false);
-			return numberDeliveriesWithItems < numberDeliveriesInStop;
+			var numberDeliveriesRequiringScan = Deliveries.Count(x => SettingsHelper.SkipParcelScan(x) == false);
+			return numberDeliveriesWithItems < numberDeliveriesRequiringScan;
 		}
 
 		async Task PushLoadScanningView()

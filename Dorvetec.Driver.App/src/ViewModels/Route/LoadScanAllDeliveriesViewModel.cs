@@ -228,9 +228,8 @@ namespace Dorvetec.Driver.App.ViewModels.Route
 
         private string FindMatchingDeliveryId(string barcode)
         {
-            var stopId = _stopService.Stops.FirstOrDefault(x => x.IsDelivery && x.PickupDelivery.ScanData.Planned.Contains(barcode))
+            return _stopService.Stops.FirstOrDefault(x => x.IsDelivery && x.PickupDelivery.ScanData.Planned.Contains(barcode))
                 ?.Id;
-            return stopId;
         }
 
         public void RaisePropertiesChanged()
