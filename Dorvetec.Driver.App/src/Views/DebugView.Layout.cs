@@ -228,7 +228,7 @@ namespace Dorvetec.Driver.App.Views
             }
             // Turns a TranslateExtension into a binding, so translated text can be set from code
             // the same way XAML would set it.
-            return ((IMarkupExtension<BindingBase>)extension).ProvideValue(null);
+            return extension.ProvideValue(null);
         }
 
         private static Span TranslatedSpan(string key, string stringFormat, bool bold = true)

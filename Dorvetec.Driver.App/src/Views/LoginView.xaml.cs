@@ -14,7 +14,7 @@ namespace Dorvetec.Driver.App.Views
     {
         private readonly ILogger _logger;
         private LoginViewModel _viewModel;
-        public LoginViewModel ViewModel { get => _viewModel; set { if (!object.Equals((object)_viewModel, (object)value)) { _viewModel = value; OnPropertyChanged(nameof(ViewModel)); } } }
+        public LoginViewModel ViewModel { get => _viewModel; set { if (!object.Equals(_viewModel, value)) { _viewModel = value; OnPropertyChanged(nameof(ViewModel)); } } }
 
         public LoginView()
         {

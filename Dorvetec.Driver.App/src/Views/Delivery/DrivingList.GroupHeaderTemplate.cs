@@ -16,12 +16,10 @@ namespace Dorvetec.Driver.App.Views.Delivery
             // stack, icon and button; nothing here is shared between rows.
             this.DeliveriesList.GroupHeaderTemplate = new DataTemplate(() =>
             {
+                // Header of Cell
                 // The colour is read when the cell is built; cells already shown keep the old
                 // value after a theme change.
-                Color colorHeaderBackgroundColor = DynamicTheme.HeaderColorAccent;
-
-                // Header of Cell
-                StackLayout headerStack = new StackLayout { Orientation = StackOrientation.Horizontal, Padding = new Thickness(5), BackgroundColor = colorHeaderBackgroundColor };
+                StackLayout headerStack = new StackLayout { Orientation = StackOrientation.Horizontal, Padding = new Thickness(5), BackgroundColor = DynamicTheme.HeaderColorAccent };
 
                 var toggleIcon = new FontImageSource
                 {

@@ -46,14 +46,14 @@ namespace Dorvetec.Driver.App.Views.Delivery
             minutesLateLabel.SetBinding(Label.TextProperty, "Stop.MinutesLate");
             layout.Children.Add(minutesLateLabel);
 
-            var minutesEarlyLabel = new Label();
-            minutesEarlyLabel.SetBinding(IsVisibleProperty, "Stop.IsWithinTimeWindowStart");
-            layout.Children.Add(minutesEarlyLabel);
+            var withinTimeWindowStartLabel = new Label();
+            withinTimeWindowStartLabel.SetBinding(IsVisibleProperty, "Stop.IsWithinTimeWindowStart");
+            layout.Children.Add(withinTimeWindowStartLabel);
 
-            var earlyLabel = new Label();
-            earlyLabel.SetBinding(IsVisibleProperty, "Stop.IsEarly");
-            earlyLabel.SetBinding(Label.TextProperty, "Stop.MinutesEarly");
-            layout.Children.Add(earlyLabel);
+            var minutesEarlyLabel = new Label();
+            minutesEarlyLabel.SetBinding(IsVisibleProperty, "Stop.IsEarly");
+            minutesEarlyLabel.SetBinding(Label.TextProperty, "Stop.MinutesEarly");
+            layout.Children.Add(minutesEarlyLabel);
 
             // Children are added in display order, so moving an Add call changes where the item
             // appears on screen.

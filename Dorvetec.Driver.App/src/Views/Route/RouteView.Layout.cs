@@ -205,7 +205,7 @@ namespace Dorvetec.Driver.App.Views.Route
                 extension.StringFormat = stringFormat;
             }
 
-            return ((IMarkupExtension<BindingBase>)extension).ProvideValue(null);
+            return extension.ProvideValue(null);
         }
 
         /// <summary>

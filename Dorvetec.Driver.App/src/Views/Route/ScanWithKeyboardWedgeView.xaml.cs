@@ -12,16 +12,16 @@ namespace Dorvetec.Driver.App.Views.Route
     public partial class ScanWithKeyboardWedgeView : ContentPage
     {
         private readonly ILogger _logger;
-        private LoadScanDeliveryViewModel vo;
+        private LoadScanDeliveryViewModel _viewModel;
         private static ScanWithKeyboardWedgeView _instance;
 
         public LoadScanDeliveryViewModel ViewModel
         {
-            get => vo;
+            get => _viewModel;
             set
             {
-                if (Equals(vo, value)) return;
-                vo = value;
+                if (Equals(_viewModel, value)) return;
+                _viewModel = value;
                 OnPropertyChanged(nameof(ViewModel));
             }
         }
